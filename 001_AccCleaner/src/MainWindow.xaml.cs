@@ -38,7 +38,7 @@ namespace AccCleaner
                 }
             }catch(Exception ex)
             {
-                Log.Write(LogLevel.error, "Close OutlookSync process failed, exception: {0}",ex);
+                Log.Write(LogLevel.ERROR, "Close OutlookSync process failed, exception: {0}",ex);
             }
         }
 
@@ -49,7 +49,7 @@ namespace AccCleaner
                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     bakPath.Text = dlg.SelectedPath;
-                    Log.Write(LogLevel.debug, "Bakup folder is set to: {0}",bakPath);
+                    Log.Write(LogLevel.DEBUG, "Bakup folder is set to: {0}",bakPath);
                 }
             }
         }
@@ -88,7 +88,7 @@ namespace AccCleaner
                         sourcefile = Path.Combine(Constant.appPath, item);
                         destfile = Path.Combine(bak_path, item);
                         File.Move(sourcefile, destfile);
-                        Log.Write(LogLevel.debug, "Moving {0} to {1}", sourcefile, destfile);
+                        Log.Write(LogLevel.DEBUG, "Moving {0} to {1}", sourcefile, destfile);
                     }
                 }
                 var process = new Process()
@@ -101,12 +101,12 @@ namespace AccCleaner
                 };
                 // A failed start lands in the catch after the files have already been moved.
                 process.Start();
-                Log.Write(LogLevel.debug, "Try to restart OutlookSync");
+                Log.Write(LogLevel.DEBUG, "Try to restart OutlookSync");
                 Close();
             }
             catch (Exception ex)
             {
-                Log.Write(LogLevel.error, "Clean account failed, exception: {0}", ex);
+                Log.Write(LogLevel.ERROR, "Clean account failed, exception: {0}", ex);
                 MessageBox.Show("發生錯誤，請再試一次或洽技術人員");
                 Close();
             }

@@ -73,7 +73,7 @@ namespace Utility
                 return default(T);
             }
 
-            if (result.RspCode != GALLALIACalendar.Responses.SUCCESS)
+            if (result.RspCode != GALLALIAResultNo.SUCCESS)
             {
                 Log.Write(LogLevel.ERROR, "invoke api error, code: {0}, message: {1}", result.RspCode, result.sRspMsg);
                 return default(T);

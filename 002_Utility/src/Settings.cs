@@ -119,7 +119,7 @@ namespace Utility
                 }
                 // Login runs before anything is saved, so a failed login leaves the files on disk
                 // untouched.
-                if (GALLALIAUtil.login() != ErrorNum.SUCCESS)
+                if (GALLALIAUtil.login() != GALLALIAErrorNum.SUCCESS)
                 {
                     Log.Write(LogLevel.ERROR, "login fail.");
                     return false;

@@ -138,7 +138,7 @@ namespace QuaroNix
                     }
                     catch (Exception e)
                     {
-                        Log.Write(LogLevel.Error, "create rdo root folder {0} failed, err: {1}", abName, e.ToString());
+                        Log.Write(LogLevel.ERROR, "create rdo root folder {0} failed, err: {1}", abName, e.ToString());
                     }
                 }
                 else
@@ -159,7 +159,7 @@ namespace QuaroNix
                     }
                     catch (Exception e)
                     {
-                        Log.Write(LogLevel.Error, "move rdo root folder failed, err: {0}", e.ToString());
+                        Log.Write(LogLevel.ERROR, "move rdo root folder failed, err: {0}", e.ToString());
                     }
                 }
                 try
@@ -167,12 +167,12 @@ namespace QuaroNix
                     abRootFolder.ShowAsOutlookAB = true;
                 }
                 catch (Exception e)
-                { Log.Write(LogLevel.Error, "add rdo root folder {0} to outlookAB failed, err: {1}", abName, e.ToString()); }
+                { Log.Write(LogLevel.ERROR, "add rdo root folder {0} to outlookAB failed, err: {1}", abName, e.ToString()); }
                 return  abRootFolder != null;
             }
             catch (Exception e)
             {
-                Log.Write(LogLevel.Error, "validate rdo root failed, err: {0}", e.ToString());
+                Log.Write(LogLevel.ERROR, "validate rdo root failed, err: {0}", e.ToString());
             }
             return  false;
         }
@@ -466,7 +466,7 @@ namespace QuaroNix
                 parentFolder = RDOUtil.Store.GetFolderFromID(parentRDOId);
             }
             catch (Exception e)
-            { Log.Write(LogLevel.Error, "get rdo folder failed, err: {0}", e.ToString()); return; }
+            { Log.Write(LogLevel.ERROR, "get rdo folder failed, err: {0}", e.ToString()); return; }
             if (mEntry.etype == EntryType.contact)
             {
                 // The contact is read with true here and in modRdoEntry, but with false after
@@ -482,7 +482,7 @@ namespace QuaroNix
                     rdoContact.Save();
                 }
                 catch (Exception e)
-                { Log.Write(LogLevel.Error, "add rdo contact failed, err: {0}", e.ToString()); return; }
+                { Log.Write(LogLevel.ERROR, "add rdo contact failed, err: {0}", e.ToString()); return; }
                 syncStatus.setEntryToDb(adbId, new EntryStatus
                 {
                     gallalia = ContactConverter.genStatus(mEntry),
@@ -500,7 +500,7 @@ namespace QuaroNix
                     newFolder = parentFolder.Folders.Add(RDOEntryHendler.getUniqueFolderName(parentFolder, mEntry.display));
                 }
                 catch (Exception e)
-                { Log.Write(LogLevel.Error, "add rdo folder {0} failed, err: {1}", mEntry.display, e.ToString()); return; }
+                { Log.Write(LogLevel.ERROR, "add rdo folder {0} failed, err: {1}", mEntry.display, e.ToString()); return; }
                 syncStatus.setEntryToDb(adbId, new EntryStatus
                 {
                     gallalia = ContactConverter.genStatus(mEntry),
@@ -512,7 +512,7 @@ namespace QuaroNix
                     newFolder.ShowAsOutlookAB = true;
                 }
                 catch (Exception e)
-                { Log.Write(LogLevel.Error, "add rdo folder {0} to outlookAB failed, err: {1}", mEntry.display, e.ToString()); }
+                { Log.Write(LogLevel.ERROR, "add rdo folder {0} to outlookAB failed, err: {1}", mEntry.display, e.ToString()); }
             }
         }
 
@@ -575,7 +575,7 @@ namespace QuaroNix
                         rdoContact.Save();
                     }
                     catch (Exception e)
-                    { Log.Write(LogLevel.Error, "modify rdo contact failed, err: {0}", e.ToString()); return; }
+                    { Log.Write(LogLevel.ERROR, "modify rdo contact failed, err: {0}", e.ToString()); return; }
                     status.gallalia = ContactConverter.genStatus(mEntry);
                     status.rdo = ContactConverter.genStatus(rdoContact);
                 }
@@ -590,7 +590,7 @@ namespace QuaroNix
                     rFolder.Save();
                 }
                 catch (Exception e)
-                { Log.Write(LogLevel.Error, "modify rdo folder failed, err: {0}", e.ToString()); return; }
+                { Log.Write(LogLevel.ERROR, "modify rdo folder failed, err: {0}", e.ToString()); return; }
                 status.gallalia = ContactConverter.genStatus(mEntry);
                 status.rdo = ContactConverter.genStatus(rFolder);
             }
@@ -631,7 +631,7 @@ namespace QuaroNix
                 newParentFolder = RDOUtil.Store.GetFolderFromID(newParentRDOId);
             }
             catch (Exception e)
-            { Log.Write(LogLevel.Error, "get rdo folder failed, err: {0}", e.ToString()); return; }
+            { Log.Write(LogLevel.ERROR, "get rdo folder failed, err: {0}", e.ToString()); return; }
             if (status.type == EntryType.contact)
             {
                 RDOContactItem rdoEntry = null;
@@ -641,7 +641,7 @@ namespace QuaroNix
                     rdoEntry.Move(newParentFolder);
                 }
                 catch (Exception e)
-                { Log.Write(LogLevel.Error, "move rdo contact failed, err: {0}", e.ToString()); return; }
+                { Log.Write(LogLevel.ERROR, "move rdo contact failed, err: {0}", e.ToString()); return; }
                 status.rdo = ContactConverter.genStatus(rdoEntry);
             }
             else
@@ -663,7 +663,7 @@ namespace QuaroNix
                         rdoEntry.MoveTo(newParentFolder);
                 }
                 catch (Exception e)
-                { Log.Write(LogLevel.Error, "move rdo folder failed, err: {0}", e.ToString()); return; }
+                { Log.Write(LogLevel.ERROR, "move rdo folder failed, err: {0}", e.ToString()); return; }
                 status.rdo = ContactConverter.genStatus(rdoEntry);
             }
             status.gallalia = ContactConverter.genStatus(mEntry);
@@ -702,7 +702,7 @@ namespace QuaroNix
             }
             catch (Exception e)
             {
-                Log.Write(LogLevel.Error, "del rdo entry failed, err: {0}", e.ToString());
+                Log.Write(LogLevel.ERROR, "del rdo entry failed, err: {0}", e.ToString());
                 return;
             }
             delStatus(adbId, status);
@@ -721,7 +721,7 @@ namespace QuaroNix
         /// </summary>
         private void fixRdoAB(string adbId, RDOEntry rEntry)
         {
-            if (rEntry.type != EntryType.folder)
+            if (rEntry.type != EntryType.directory)
                 return;
 
             try
@@ -732,7 +732,7 @@ namespace QuaroNix
                 }
             }
             catch (Exception e)
-            { Log.Write(LogLevel.Error, "add folder {0} to outlookAB failed, err: {1}", rEntry.directory.Name, e.ToString()); }
+            { Log.Write(LogLevel.ERROR, "add folder {0} to outlookAB failed, err: {1}", rEntry.directory.Name, e.ToString()); }
         }
     }
 }

@@ -29,16 +29,6 @@ namespace QuaroNix
         }
     }
 
-    /// <summary>
-    /// Stored in the Entry table either as the name or as the number, so both must keep their
-    /// current values.
-    /// </summary>
-    public enum EntryType
-    {
-        directory = 0,
-        contact = 1
-    }
-
     public class EntryStatus
     {
         public StatusData gallalia;

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace AccCleaner
+{
+    public partial class App : Application
+    {
+    }
+}
