@@ -60,6 +60,20 @@ namespace GallaliaServer
         /// <summary>The calls that changed state, in order; a test may read it.</summary>
         public List<string> Calls { get; } = new List<string>();
 
+        /// <summary>A calendar's events as stored, for a test to change as another client would.</summary>
+        public JArray Events(string feed, string calendarId)
+        {
+            lock (gate)
+                return (JArray)calendars.First(c => (string)c["feeds"] == feed && (string)c["id"] == calendarId)["events"];
+        }
+
+        /// <summary>An address book's entries as stored, for a test to change as another client would.</summary>
+        public JArray BookEntries(string adbId)
+        {
+            lock (gate)
+                return (JArray)Book(adbId)["entries"];
+        }
+
         public void Start(string prefix)
         {
             listener = new HttpListener();

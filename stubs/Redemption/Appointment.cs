@@ -192,7 +192,6 @@ namespace Redemption
             DateTime start = master.StartInStartTimeZone;
             RecurrenceType = rdoRecurrenceType.olRecursWeekly;
             Interval = 1;
-            DayOfWeekMask = 1 << (int)start.DayOfWeek;
             DayOfMonth = start.Day;
             MonthOfYear = start.Month;
             Instance = 1;
@@ -200,8 +199,23 @@ namespace Redemption
             Exceptions = new RDOExceptions();
         }
 
+        private rdoRecurrenceType recurrenceType;
+
         internal RDOAppointmentItem Master { get; private set; }
-        public rdoRecurrenceType RecurrenceType { get; set; }
+
+        /// <summary>A daily pattern starts with no weekday mask, a weekly one on the start's day.</summary>
+        public rdoRecurrenceType RecurrenceType
+        {
+            get { return recurrenceType; }
+            set
+            {
+                recurrenceType = value;
+                if (value == rdoRecurrenceType.olRecursDaily)
+                    DayOfWeekMask = 0;
+                else if (value == rdoRecurrenceType.olRecursWeekly && DayOfWeekMask == 0)
+                    DayOfWeekMask = 1 << (int)Master.StartInStartTimeZone.DayOfWeek;
+            }
+        }
         public int Interval { get; set; }
         /// <summary>Sunday 1, Monday 2 ... Saturday 64.</summary>
         public int DayOfWeekMask { get; set; }

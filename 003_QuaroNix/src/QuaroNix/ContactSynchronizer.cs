@@ -39,10 +39,9 @@ namespace QuaroNix
             syncStatus.loadContactSyncFromDb();
             addressBookList = new List<GALLALIAAddressBook>(M2KAPI.getAddressBookList());
 
-            // Removing from adbList inside its own ForEach makes List<T>.ForEach throw
-            // InvalidOperationException, so an address book that vanished from the server ends the
-            // pass at that point.
-            Settings.syncData.adbList.ForEach(delegate (string adbId)
+            // The loop walks a copy of adbList, so an address book that vanished from the server
+            // can be removed from the selection inside it.
+            Settings.syncData.adbList.ToList().ForEach(delegate (string adbId)
             {
                 if (addressBookList.Exists(x => x.adb_id == adbId))
                 {
