@@ -558,6 +558,7 @@ namespace QuaroNix
                 {//駭進的作法(刪除重新同步)，cc於遷移時，遷移聯絡人會造成圖片遺失(顯示空白)
                     delRdoEntry(adbId, status);
                     addRdoEntry(adbId, mEntry);
+                    return;
                 }
                 else
                 {
