@@ -95,10 +95,10 @@ namespace QuaroNix {
                     rContact.HomeTelephoneNumber = telList[index].value == "NULL" ? "" : telList[index].value;
                     telList.RemoveAt(index);
                 }
-                // Home2 is looked for only past the position of the first home match, with the
-                // list already shortened by that match.
-                if(index + 1 < telList.Count) {
-                    index = telList.FindIndex(index + 1, x => x.property_type == M2KPType.HOME_TEL.ToString("d"));
+                // Home2 is looked for from the position of the first home match, in the list
+                // already shortened by that match.
+                if(index >= 0 && index < telList.Count) {
+                    index = telList.FindIndex(index, x => x.property_type == M2KPType.HOME_TEL.ToString("d"));
                     if(index >= 0) {
                         rContact.Home2TelephoneNumber = telList[index].value == "NULL" ? "" : telList[index].value;
                         telList.RemoveAt(index);
@@ -110,8 +110,8 @@ namespace QuaroNix {
                     rContact.BusinessTelephoneNumber = telList[index].value == "NULL" ? "" : telList[index].value;
                     telList.RemoveAt(index);
                 }
-                if(index + 1 < telList.Count) {
-                    index = telList.FindIndex(index + 1, x => x.property_type == M2KPType.WORK_TEL.ToString("d"));
+                if(index >= 0 && index < telList.Count) {
+                    index = telList.FindIndex(index, x => x.property_type == M2KPType.WORK_TEL.ToString("d"));
                     if(index >= 0) {
                         rContact.Business2TelephoneNumber = telList[index].value == "NULL" ? "" : telList[index].value;
                         telList.RemoveAt(index);
@@ -263,12 +263,12 @@ namespace QuaroNix {
             RDOPropertyToGALLALIA(mContact.tel, telList, rContact.PrimaryTelephoneNumber, x => x.is_pref == 1, new GALLALIAProperty<string>() { is_pref = 1 }, 0, true);
 
             int index = RDOPropertyToGALLALIA(mContact.tel, telList, rContact.HomeTelephoneNumber, x => x.property_type == M2KPType.HOME_TEL.ToString("d"), new GALLALIAProperty<string>() { property_type = M2KPType.HOME_TEL.ToString("d") });
-            // The second home number searches only past the position where the first home match
-            // was found. With no first match the index is -1, so the search starts at 0.
-            RDOPropertyToGALLALIA(mContact.tel, telList, rContact.Home2TelephoneNumber, x => x.property_type == M2KPType.HOME_TEL.ToString("d"), new GALLALIAProperty<string>() { property_type = M2KPType.HOME_TEL.ToString("d") }, index + 1);
+            // The second home number searches from the position where the first home match was
+            // found, in the copy already shortened by it. With no first match the search starts at 0.
+            RDOPropertyToGALLALIA(mContact.tel, telList, rContact.Home2TelephoneNumber, x => x.property_type == M2KPType.HOME_TEL.ToString("d"), new GALLALIAProperty<string>() { property_type = M2KPType.HOME_TEL.ToString("d") }, Math.Max(index, 0));
 
             index = RDOPropertyToGALLALIA(mContact.tel, telList, rContact.BusinessTelephoneNumber, x => x.property_type == M2KPType.WORK_TEL.ToString("d"), new GALLALIAProperty<string>() { property_type = M2KPType.WORK_TEL.ToString("d") }); ;
-            RDOPropertyToGALLALIA(mContact.tel, telList, rContact.Business2TelephoneNumber, x => x.property_type == M2KPType.WORK_TEL.ToString("d"), new GALLALIAProperty<string>() { property_type = M2KPType.WORK_TEL.ToString("d") }, index + 1);
+            RDOPropertyToGALLALIA(mContact.tel, telList, rContact.Business2TelephoneNumber, x => x.property_type == M2KPType.WORK_TEL.ToString("d"), new GALLALIAProperty<string>() { property_type = M2KPType.WORK_TEL.ToString("d") }, Math.Max(index, 0));
 
             // A mobile number can match any of the three cell types on the server. A newly added
             // one is always typed HOME_CELL.
