@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using QuaroNix;
+using Redemption;
 using Utility;
 using Xunit;
 
@@ -65,6 +66,33 @@ public class ContactApiTests
                 M2KAPI.batchCount = batch;
                 M2KAPI.clearCache();
             }
+        }
+    }
+
+    [Fact]
+    public void OutlookFolderTreesAreListedNamedAndRemoved()
+    {
+        using (var env = new TestEnv(login: false))
+        {
+            RDOFolder contacts = RDOUtil.Store.GetDefaultFolder(rdoDefaultFolders.olFolderContacts);
+            RDOFolder root = contacts.Folders.Add("Book");
+            RDOFolder work = root.Folders.Add("Work");
+            work.Folders.Add("Work1");
+            ((RDOContactItem)root.Items.Add()).Save();
+            ((RDOContactItem)work.Items.Add()).Save();
+
+            Assert.Equal(new[] { "Work", "Work1", "contact", "contact" }, RDOEntryHendler.getEntryList(root.EntryID).Select(e => e.type == EntryType.contact ? "contact" : e.directory.Name));
+            Assert.Equal(new[] { work.EntryID, root.EntryID }, RDOEntryHendler.getEntryList(root.EntryID).Skip(2).Select(e => e.parent));
+            root.Folders.Add("Work3");
+            root.Folders.Add("Work1");
+            Assert.Equal("Work2", RDOEntryHendler.getUniqueFolderName(root, "Work"));
+            Assert.Equal("Home", RDOEntryHendler.getUniqueFolderName(root, "Home"));
+            Assert.True(RDOEntryHendler.matchFolderName(work, "Wor"));
+            Assert.False(RDOEntryHendler.matchFolderName(work, "Work1"));
+
+            RDOEntryHendler.removeFolder(root);
+            Assert.Throws<System.Runtime.InteropServices.COMException>(() => RDOUtil.Store.GetFolderFromID(work.EntryID));
+            Assert.Equal(0, contacts.Folders.Count);
         }
     }
 }
