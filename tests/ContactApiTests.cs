@@ -87,8 +87,8 @@ public class ContactApiTests
             root.Folders.Add("Work1");
             Assert.Equal("Work2", RDOEntryHendler.getUniqueFolderName(root, "Work"));
             Assert.Equal("Home", RDOEntryHendler.getUniqueFolderName(root, "Home"));
-            Assert.True(RDOEntryHendler.matchFolderName(work, "Wor"));
-            Assert.False(RDOEntryHendler.matchFolderName(work, "Work1"));
+            Assert.True(RDOEntryHendler.matchFolderName(work, "Work"));
+            Assert.False(RDOEntryHendler.matchFolderName(work, "Wor"));
 
             RDOEntryHendler.removeFolder(root);
             Assert.Throws<System.Runtime.InteropServices.COMException>(() => RDOUtil.Store.GetFolderFromID(work.EntryID));
