@@ -104,13 +104,7 @@ namespace Redemption
         /// <summary>1-based position.</summary>
         public RDOFolder Item(object Index)
         {
-            lock (folders)
-            {
-                int i = Convert.ToInt32(Index);
-                if (i < 1 || i > folders.Count)
-                    throw new IndexOutOfRangeException("Folder index " + i);
-                return folders[i - 1];
-            }
+            lock (folders) return Mapi.At(folders, Index);
         }
 
         [IndexerName("_Item")]
@@ -172,13 +166,7 @@ namespace Redemption
         /// <summary>1-based position.</summary>
         public RDOMail Item(object Index)
         {
-            lock (items)
-            {
-                int i = Convert.ToInt32(Index);
-                if (i < 1 || i > items.Count)
-                    throw new IndexOutOfRangeException("Item index " + i);
-                return items[i - 1];
-            }
+            lock (items) return Mapi.At(items, Index);
         }
 
         [IndexerName("_Item")]

@@ -41,6 +41,15 @@ namespace Redemption
         {
             return new COMException(what + " not found", MAPI_E_NOT_FOUND);
         }
+
+        /// <summary>The 1-based position of a collection.</summary>
+        public static T At<T>(List<T> list, object index)
+        {
+            int i = Convert.ToInt32(index);
+            if (i < 1 || i > list.Count)
+                throw new IndexOutOfRangeException("Index " + i);
+            return list[i - 1];
+        }
     }
 
     public class RDOSession
