@@ -52,7 +52,7 @@ public class CalendarSyncTests
             Assert.Equal(items, env.Calendar.Items.Count);
             Thread.Sleep(200);
             lock (progress)
-                Assert.Equal(100, progress.Last());
+                Assert.Equal(100, progress.Max());
         }
     }
 

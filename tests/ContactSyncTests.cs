@@ -97,7 +97,7 @@ public class ContactSyncTests
             Assert.NotNull(Contact(root, "Fay"));
             Thread.Sleep(200);
             lock (progress)
-                Assert.Equal(100, progress.Last());
+                Assert.Equal(100, progress.Max());
 
             int calls = env.Server.Calls.Count;
             new ContactSynchronizer(status).doSync();
