@@ -36,7 +36,7 @@ public class CalendarSyncTests
             RDORecurrencePattern pattern = weekly.GetRecurrencePattern();
             Assert.Equal(rdoRecurrenceType.olRecursWeekly, pattern.RecurrenceType);
             Assert.Equal(6, pattern.Occurrences);
-            Assert.True(pattern.Exceptions[1].Deleted);
+            Assert.Null(pattern.Exceptions[1].Item);
             Assert.ThrowsAny<Exception>(() => pattern.GetOccurence(new DateTime(2027, 1, 12)));
             Assert.NotNull(pattern.GetOccurence(new DateTime(2027, 1, 19)));
 
@@ -253,7 +253,7 @@ public class CalendarSyncTests
             JObject single = env.ServerEvent("Standup (moved)");
             Assert.Equal(Util.datetime2Timestamp(new DateTime(2027, 2, 3, 11, 0, 0)), (int)single["dtstart"]);
             Assert.Equal(0, (int)single["info"] & 8);
-            Assert.True(pattern.Exceptions[1].Deleted);
+            Assert.Null(pattern.Exceptions[1].Item);
         }
     }
 }

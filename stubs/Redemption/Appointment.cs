@@ -348,11 +348,6 @@ namespace Redemption
 
         /// <summary>The changed occurrence; null for a deleted one.</summary>
         public RDOAppointmentItem Item { get; internal set; }
-
-        public bool Deleted
-        {
-            get { return Item == null; }
-        }
     }
 
     public class RDOExceptions : IEnumerable

@@ -141,7 +141,7 @@ namespace Redemption
         }
     }
 
-    public class RDOStores : IEnumerable
+    public class RDOStores
     {
         private readonly List<RDOStore> stores = new List<RDOStore>();
 
@@ -154,11 +154,6 @@ namespace Redemption
 
         public RDOStore DefaultStore { get; private set; }
 
-        public int Count
-        {
-            get { lock (stores) return stores.Count; }
-        }
-
         public RDOPstStore AddPSTStore(string Path, object Format = null, object DisplayName = null)
         {
             var store = new RDOPstStore(Path, DisplayName as string ?? System.IO.Path.GetFileNameWithoutExtension(Path), TxStoreKind.skPstUnicode);
@@ -170,11 +165,6 @@ namespace Redemption
         {
             lock (stores) return stores.Find(x => x.EntryID == entryID);
         }
-
-        public IEnumerator GetEnumerator()
-        {
-            lock (stores) return stores.ToList().GetEnumerator();
-        }
     }
 
     public class RDOStore : IRDOStore
@@ -185,7 +175,6 @@ namespace Redemption
         internal RDOStore(string name, TxStoreKind kind)
         {
             EntryID = Mapi.NewEntryID();
-            Name = name;
             StoreKind = kind;
             IPMRootFolder = new RDOFolder(this, null, "Top of Information Store", null);
             calendar = IPMRootFolder.Folders.Add("Calendar", "IPM.Appointment");
@@ -193,7 +182,6 @@ namespace Redemption
         }
 
         public string EntryID { get; private set; }
-        public string Name { get; set; }
         public TxStoreKind StoreKind { get; private set; }
         public RDOFolder IPMRootFolder { get; private set; }
 

@@ -22,11 +22,6 @@ namespace Redemption
         internal TimeZoneInfo Info { get; private set; }
         public string ID { get; private set; }
 
-        public string Name
-        {
-            get { return Info.DisplayName; }
-        }
-
         /// <summary>Minutes to add to local standard time to get UTC.</summary>
         public int Bias
         {
