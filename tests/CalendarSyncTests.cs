@@ -29,7 +29,7 @@ public class CalendarSyncTests
             Assert.Equal("Taipei Standard Time", review.StartTimeZone.ID);
             Assert.Equal(60, review.Duration);
             Assert.True(review.ReminderSet);
-            Assert.Equal(15, review.ReminderMinutesBeforeStart);
+            Assert.Equal(30, review.ReminderMinutesBeforeStart);
             Assert.Equal("bob@example.test", review.Recipients.Cast<RDORecipient>().Single().Address);
 
             RDOAppointmentItem weekly = env.Appointment("Team sync");
@@ -50,6 +50,12 @@ public class CalendarSyncTests
             env.SyncCalendar();
             Assert.Equal(calls, env.Server.Calls.Count);
             Assert.Equal(items, env.Calendar.Items.Count);
+
+            // The seed's attendee reads "MAILTO:"; it goes back up with one lowercase scheme.
+            review.Location = "Room 4";
+            review.Save();
+            env.SyncCalendar();
+            Assert.Equal("mailto:bob@example.test", (string)env.ServerEvent("Project review")["attendee"][0]["attendee"]);
             Thread.Sleep(200);
             lock (progress)
                 Assert.Equal(100, progress.Max());
@@ -204,7 +210,8 @@ public class CalendarSyncTests
         using (var env = new TestEnv(seed => seed["calendars"][0]["perm"] = 0))
         {
             env.NewAppointment("Not allowed", new DateTime(2027, 3, 1, 9, 0, 0));
-            Assert.ThrowsAny<Exception>(() => env.SyncCalendar());
+            Exception e = Record.Exception(() => env.SyncCalendar());
+            Assert.Contains("PresentationFramework", e.ToString());
             Assert.Null(env.Appointment("Not allowed"));
             Assert.Null(env.ServerEvent("Not allowed"));
             Assert.False(env.Appointment("Project review").ReminderSet);

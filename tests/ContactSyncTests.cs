@@ -196,10 +196,10 @@ public class ContactSyncTests
 
             Sync(env, "PA9");
 
+            Assert.Empty(env.Server.Calls);
             Assert.Equal("Desk", Contact(root, "Help").LastName);
             Assert.Null(Contact(root, "Local"));
             Assert.Null(Sub(root, "Local folder"));
-            Assert.Empty(env.Server.Calls);
 
             Contact(root, "Help").Delete();
             Sync(env, "PA9");

@@ -20,10 +20,10 @@ public class ConversionTests
     {
         using (var env = new TestEnv())
         {
-            string timed = Upload(env, "{'id':1,'uid':'abc-123@host','summary':'Review','feeds':'default','dtstart':1799024400,'dtend':1799028000,'offset':'28800','info':0,'organizer':'mailto:amy@example.test','alarm':[{'action':'DISPLAY','trigger':'-900'}],'attendee':[{'attendee':'mailto:bob@example.test','attendee_cn':'Bob','attendee_role':1}]}");
+            string timed = Upload(env, "{'id':1,'uid':'abc-123@host','summary':'Review','feeds':'default','dtstart':1799024400,'dtend':1799028000,'offset':'28800','info':0,'organizer':'mailto:amy@example.test','alarm':[{'action':'DISPLAY','trigger':'-1800'}],'attendee':[{'attendee':'mailto:bob@example.test','attendee_cn':'Bob','attendee_role':1}]}");
             Assert.StartsWith("feeds=default&calendar_id=1&uid=abc-123@host&allday=false&dtstart=20270104T090000&dtend=20270104T100000&summary=Review&offset=28800", timed);
             Assert.Contains("&timezone_dtstart=Asia/Taipei@28800&timezone_dtend=Asia/Taipei@28800&organizer=amy@example.test", timed);
-            Assert.Contains("&alarm_num=1&alarm_trigger1=-PT900S&alarm_action1=DISPLAY", timed);
+            Assert.Contains("&alarm_num=1&alarm_trigger1=-PT1800S&alarm_action1=DISPLAY", timed);
             Assert.Contains("&attendee_num=1&attendee_role1=REQ-PARTICIPANT&attendee_cn1=Bob&attendee1=mailto:bob@example.test", timed);
             Assert.DoesNotContain("rrule", timed);
 
@@ -73,6 +73,7 @@ public class ConversionTests
             Assert.Equal("Asia/Colombo", FormatConvert.convertOffsetToGALLALIATimeZoneName(19800));
             Assert.Equal("Asia/Taipei", FormatConvert.convertOffsetToGALLALIATimeZoneName(12345));
             Assert.Equal("Tokyo Standard Time", FormatConvert.getRDOTimezoneFromOffset(32400).ID);
+            Assert.Equal("India Standard Time", FormatConvert.getRDOTimezoneFromOffset(19800).ID);
             RDOTimeZone plusOne = FormatConvert.getRDOTimezoneFromOffset(3600);
             Assert.Equal(-60, plusOne.Bias);
             Assert.False(plusOne.ObservesDaylight);

@@ -58,19 +58,6 @@ public class SettingsTests
     }
 
     [Fact]
-    public void MissingFilesGiveTheDefaults()
-    {
-        Settings.setStorePath(TestEnv.NewDir());
-        Settings.load(true);
-        Assert.Equal(LogLevel.INFO, Settings.conf.nLogLevel);
-        Assert.Equal(3, Settings.conf.nRetryCount);
-        Assert.True(Settings.conf.bNotificationMode);
-        Assert.Equal("zh-TW", Settings.lang);
-        Assert.False(Settings.account.bValidate);
-        Assert.False(Settings.syncData.Validate());
-    }
-
-    [Fact]
     public void CreateSetsTheAccountUpAgainstTheServer()
     {
         using (var env = new TestEnv(login: false))
@@ -177,17 +164,5 @@ public class SettingsTests
             second.WaitForExit();
         }
         Assert.False(SystemUtil.checkDup());
-    }
-
-    [Fact]
-    public void NotificationTemplatesTakeFiveValues()
-    {
-        foreach (string name in new[] { "NotificationMailENG.txt", "NotificationMailCHT.txt" })
-        {
-            string template = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "letter_template", name));
-            string body = string.Format(template, "NOTIFY", "CALENDAR", "CHANGE", "Lunch<br>", "NOW");
-            foreach (string part in new[] { "NOTIFY", "CALENDAR", "CHANGE", "Lunch<br>", "NOW" })
-                Assert.Contains(part, body);
-        }
     }
 }

@@ -742,8 +742,7 @@ namespace Utility
             foreach (GALLALIAAttendee attendee in GALLALIAEvent.Attendees)
             {
                 rdoMailRecipientType attendeeType = rdoMailRecipientType.olTo;
-                // Removes "mailto:" in any case for the lookup, but AddEx below only strips the
-                // lowercase form.
+                // Removes "mailto:" in any case, for the lookup and for AddEx below.
                 string address = Regex.Replace(attendee.sAttendee, "mailto:", "", RegexOptions.IgnoreCase);
                 if (!existingAttendees.ContainsKey(address.ToLower()))
                 {
@@ -758,11 +757,11 @@ namespace Utility
                     }
                     if (string.IsNullOrEmpty(attendee.sAttendee_cn))
                     {
-                        recipients.AddEx(attendee.sAttendee.Replace("mailto:", ""), attendee.sAttendee.Replace("mailto:", ""), "SMTP", attendeeType);
+                        recipients.AddEx(address, address, "SMTP", attendeeType);
                     }
                     else
                     {
-                        recipients.AddEx(attendee.sAttendee_cn, attendee.sAttendee.Replace("mailto:", ""), "SMTP", attendeeType);
+                        recipients.AddEx(attendee.sAttendee_cn, address, "SMTP", attendeeType);
                     }
                 }
             }

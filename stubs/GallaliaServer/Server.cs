@@ -57,7 +57,7 @@ namespace GallaliaServer
             }
         }
 
-        /// <summary>The calls that changed state, in order; a test may read it.</summary>
+        /// <summary>The calls that tried to change state, refused ones included, in order; a test may read it.</summary>
         public List<string> Calls { get; } = new List<string>();
 
         /// <summary>A calendar's events as stored, for a test to change as another client would.</summary>
@@ -199,9 +199,9 @@ namespace GallaliaServer
                 JObject contact = Entry(book, form["contact_id"], "contact");
                 return contact == null ? Status(ErrNotFound) : Status(0, contact["contact"]);
             }
+            Calls.Add(name);
             if ((int?)book["adb_perm"] != 1)
                 return Status(ErrPermission);
-            Calls.Add(name);
             switch (name)
             {
                 case "Contact.ContactFolderAdd":
@@ -410,10 +410,10 @@ namespace GallaliaServer
             bool eventsPath = path.Contains("/events/");
             if (method == "GET" && eventsPath && !m.Groups[3].Success)
                 return Cal(0, "events", events);
+            Calls.Add(method + " " + path);
             int perm = (int?)calendar["perm"] ?? 0;
             if (perm == 0)
                 return Cal(ErrPermission, null, null, "permission denied");
-            Calls.Add(method + " " + path);
             if (!eventsPath && method == "PUT")
             {
                 calendar["display_name"] = form["display_name"];

@@ -78,8 +78,9 @@ namespace Redemption
 
     public class RDOTimeZones : IEnumerable
     {
-        // Windows ids and the system zones they stand for: a few with daylight saving time and
-        // one zone without it for each whole-hour offset.
+        // Windows ids and the system zones they stand for: a few with daylight saving time, one
+        // zone without it for each whole-hour offset, and one without it for each half- and
+        // quarter-hour offset in FormatConvert's table from +3:30 to +9:30.
         private static readonly string[,] map =
         {
             { "Dateline Standard Time", "Etc/GMT+12" },
@@ -104,12 +105,18 @@ namespace Redemption
             { "W. Central Africa Standard Time", "Africa/Lagos" },
             { "South Africa Standard Time", "Africa/Johannesburg" },
             { "Arab Standard Time", "Asia/Riyadh" },
+            { "Iran Standard Time", "Asia/Tehran" },
             { "Arabian Standard Time", "Asia/Dubai" },
+            { "Afghanistan Standard Time", "Asia/Kabul" },
             { "West Asia Standard Time", "Asia/Tashkent" },
+            { "India Standard Time", "Asia/Kolkata" },
+            { "Nepal Standard Time", "Asia/Kathmandu" },
             { "Bangladesh Standard Time", "Asia/Dhaka" },
+            { "Myanmar Standard Time", "Asia/Yangon" },
             { "SE Asia Standard Time", "Asia/Bangkok" },
             { "Taipei Standard Time", "Asia/Taipei" },
             { "Tokyo Standard Time", "Asia/Tokyo" },
+            { "AUS Central Standard Time", "Australia/Darwin" },
             { "West Pacific Standard Time", "Pacific/Port_Moresby" },
             { "Central Pacific Standard Time", "Pacific/Guadalcanal" },
             { "UTC+12", "Etc/GMT-12" },
