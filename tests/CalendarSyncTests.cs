@@ -44,12 +44,23 @@ public class CalendarSyncTests
             Assert.Equal(TestEnv.Email, (string)dentist["creator"]);
             Assert.Equal(45 * 60, (int)dentist["dtend"] - (int)dentist["dtstart"]);
 
-            // A second pass finds nothing to do.
+            // A second pass in the same run finds nothing to do.
             int calls = env.Server.Calls.Count;
             int items = env.Calendar.Items.Count;
-            env.SyncCalendar();
+            new CalendarSynchronizer(calendar).syncEventsInCalendar();
             Assert.Equal(calls, env.Server.Calls.Count);
             Assert.Equal(items, env.Calendar.Items.Count);
+
+            // An Outlook edit of an event added in this run is recorded, so a pass after a reload
+            // finds nothing to do either.
+            RDOAppointmentItem dentistItem = env.Appointment("Dentist");
+            dentistItem.Location = "Clinic";
+            dentistItem.Save();
+            new CalendarSynchronizer(calendar).syncEventsInCalendar();
+            Assert.Equal("Clinic", (string)env.ServerEvent("Dentist")["location"]);
+            calls = env.Server.Calls.Count;
+            env.SyncCalendar();
+            Assert.Equal(calls, env.Server.Calls.Count);
 
             // The seed's attendee reads "MAILTO:"; it goes back up with one lowercase scheme.
             review.Location = "Room 4";

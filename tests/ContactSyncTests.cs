@@ -256,7 +256,7 @@ public class ContactSyncTests
     [Fact]
     public void TheRootFolderIsRenamedMovedBackAndShownAsAddressBook()
     {
-        using (var env = new TestEnv())
+        using (var env = new TestEnv(seed => ((JArray)seed["address_books"]).Add(JObject.Parse("{'adb_id':'PA8','adb_name':'Empty','adb_type':1,'adb_perm':1,'entries':[]}"))))
         {
             ContactSyncStatus status = Sync(env, "");
             RDOFolder root = Root(status, "");
@@ -277,6 +277,11 @@ public class ContactSyncTests
             RDOFolder fresh = Root(status, "");
             Assert.NotEqual(root.EntryID, fresh.EntryID);
             Assert.NotNull(Contact(fresh, "Carol"));
+
+            // A book whose server root entry cannot be had gets no root folder.
+            status = Sync(env, "PA8");
+            Assert.Null(status.getAddressBook("PA8"));
+            Assert.Null(Sub(contacts, "Empty"));
         }
     }
 }

@@ -35,6 +35,8 @@ public class ConversionTests
 
             string lastFriday = Upload(env, "{'id':4,'summary':'Report','feeds':'default','dtstart':1799130600,'dtend':1799134200,'offset':'28800','info':8,'organizer':'amy@example.test','rrule':{'freq':'MONTHLY','interval':2,'by_day':'FR','by_setpos':'-1','until':1830000000}}");
             Assert.Contains("&freq=MONTHLY&interval=2&by_day=FR&by_setpos=-1&until=20271228T", lastFriday);
+            string lastFridayByDay = Upload(env, "{'id':6,'summary':'Report','feeds':'default','dtstart':1799130600,'dtend':1799134200,'offset':'28800','info':8,'organizer':'amy@example.test','rrule':{'freq':'MONTHLY','interval':1,'by_day':'-1FR','count':3}}");
+            Assert.Contains("&freq=MONTHLY&interval=1&by_day=FR&by_setpos=-1&count=3", lastFridayByDay);
 
             string yearly = Upload(env, "{'id':5,'summary':'Birthday','feeds':'default','dstart':'2027-03-08','dend':'2027-03-09','offset':'0','info':10,'organizer':'amy@example.test','rrule':{'freq':'YEARLY','interval':1,'by_day':'','by_month':'3','by_monthday':'8'}}");
             Assert.Contains("&freq=YEARLY&interval=1&by_monthday=8&by_month=3", yearly);
@@ -71,6 +73,7 @@ public class ConversionTests
             Assert.Null(FormatConvert.convertGALLALIACalendarTypeToString(GALLALIACalendarType.ERROR));
 
             Assert.Equal("Asia/Colombo", FormatConvert.convertOffsetToGALLALIATimeZoneName(19800));
+            Assert.Equal("Asia/Bangkok", FormatConvert.convertOffsetToGALLALIATimeZoneName(25200));
             Assert.Equal("Asia/Taipei", FormatConvert.convertOffsetToGALLALIATimeZoneName(12345));
             Assert.Equal("Tokyo Standard Time", FormatConvert.getRDOTimezoneFromOffset(32400).ID);
             Assert.Equal("India Standard Time", FormatConvert.getRDOTimezoneFromOffset(19800).ID);
@@ -122,6 +125,9 @@ public class ConversionTests
         string file = System.IO.Path.Combine(TestEnv.NewDir(), "secret");
         Assert.False(Util.writeToFile(" ", file, true));
         Assert.True(Util.writeToFile("{\"a\":1}", file, true));
+        Assert.False(Util.writeToFile("{}", System.IO.Path.Combine(file + ".missing", "x")));
+        Assert.Equal(ErrorNum.ERR_FILE, Util.errorNo);
+        Util.errorNo = ErrorNum.SUCCESS;
         Assert.DoesNotContain("\"a\"", Encoding.ASCII.GetString(System.IO.File.ReadAllBytes(file)));
         Assert.Equal("{\"a\":1}", Util.readFromFile(file, true));
         Assert.Null(Util.readFromFile(file + ".missing"));

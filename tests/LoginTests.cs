@@ -1,5 +1,10 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
 using Utility;
 using Xunit;
 
@@ -36,8 +41,36 @@ public class LoginTests
             Assert.False(GALLALIAUtil.checkLogin("no-domain", TestEnv.Password, env.Host));
             Assert.True(GALLALIAUtil.checkLogin(TestEnv.Email, TestEnv.Password, env.Host));
 
+            // A server that answers with a page instead of JSON fails the login without a crash.
+            string pageHost = "http://127.0.0.1:" + TestEnv.FreePort();
+            var page = new HttpListener();
+            page.Prefixes.Add(pageHost + "/");
+            page.Start();
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                byte[] html = Encoding.UTF8.GetBytes("<html>Service unavailable</html>");
+                try { while (true) { HttpListenerContext c = page.GetContext(); c.Response.OutputStream.Write(html, 0, html.Length); c.Response.Close(); } }
+                catch (Exception) { }
+            });
+            Settings.account.sHost = pageHost;
+            Assert.Equal(GALLALIAErrorNum.ERR_OTHER, GALLALIAUtil.login());
+            page.Stop();
+
             Settings.account.sHost = "http://127.0.0.1:" + TestEnv.FreePort();
             Assert.Equal(GALLALIAErrorNum.ERR_CONNECTION, GALLALIAUtil.login());
+        }
+    }
+
+    [Fact]
+    public void FormValuesReachTheServerWhateverTheirCharacters()
+    {
+        using (var env = new TestEnv(seed => ((JArray)seed["users"]).Add(new JObject { ["email"] = "carl+x@example.test", ["password"] = "p\u00e4ss&1" }), login: false))
+        {
+            // An object's values are encoded; a string body is sent as it stands, in UTF-8.
+            string byObject = Util.transmitForm(env.Host + "/cgi-bin/cgi_api", new { API_NAME = "Core.Login", user_id = "carl+x@example.test", password = "p\u00e4ss&1" }, "POST");
+            Assert.Equal(0, (int)JObject.Parse(byObject)["status"]["code"]);
+            string byString = Util.POST(new Uri(env.Host), "/cgi-bin/cgi_api", "API_NAME=Core.Login&user_id=carl%2Bx%40example.test&password=p\u00e4ss%261");
+            Assert.Equal(0, (int)JObject.Parse(byString)["status"]["code"]);
         }
     }
 

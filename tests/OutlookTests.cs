@@ -26,6 +26,10 @@ public class OutlookTests
             Assert.Equal(env.Dir + "\\amy@example.test_outlooksync.pst", RDOUtil.GetPstPath());
             Assert.False(RDOUtil.checkDefaultStore());
             Assert.False(RDOUtil.loadProfileAndStore(profile, "0000UNKNOWN"));
+            // Without a store, calendar work stops at the session check.
+            Assert.Null(RDOUtil.getGALLALIACalendarByEntryID(pst));
+            Assert.False(RDOUtil.importGALLALIACalendar(new GALLALIACalendar { sID = "1" }, true));
+            Assert.Equal(RDOUtilError.ERR_NEED_PROFILE, RDOUtil.errorNum);
             Assert.False(RDOUtil.loadProfileAndStore(null, pst));
 
             // A store is looked up afresh when the account file has none.
@@ -86,6 +90,8 @@ public class OutlookTests
             Assert.True(RDOUtil.removeGALLALIAEvent(env.Calendar.EntryID, first.EntryID));
             Assert.False(RDOUtil.removeGALLALIAEvent(env.Calendar.EntryID, first.EntryID));
             Assert.Equal(RDOUtilError.ERR_INVALID_ID, RDOUtil.errorNum);
+            Assert.False(RDOUtil.removeGALLALIAEvent("0000UNKNOWN", second.EntryID));
+            Assert.Equal(RDOUtilError.ERR_MISSING_CALENDAR, RDOUtil.errorNum);
             Assert.True(RDOUtil.removeGALLALIAEvent(second.EntryID, env.Calendar));
             Assert.False(RDOUtil.removeGALLALIAEvent(second.EntryID, env.Calendar));
             Assert.Equal(RDOUtilError.ERR_RDO_ERROR, RDOUtil.errorNum);

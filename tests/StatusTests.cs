@@ -24,7 +24,15 @@ public class StatusTests
             CalendarSyncStatus.addCalendar("RDO-CAL", "Amy", Calendar("1"));
             Assert.Same(CalendarSyncStatus.getCalendarStatus("1", GALLALIACalendarType.PERSONAL), CalendarSyncStatus.addCalendar("RDO-CAL", "Amy", Calendar("1")));
             CalendarSyncStatus.addEvent("RDO-EV", 5, "1", GALLALIACalendarType.PERSONAL, 100, 200, new List<int> { 11, 12 });
-            CalendarSyncStatus.addEvent("RDO-EV2", 6, "1", GALLALIACalendarType.PERSONAL, 100, 200);
+            EventStatus ev2 = CalendarSyncStatus.addEvent("RDO-EV2", 6, "1", GALLALIACalendarType.PERSONAL, 100, 200);
+            // Without a reload: a second add gives the same event, and a calendar or event that is
+            // removed right after its add leaves no row behind.
+            Assert.Same(ev2, CalendarSyncStatus.addEvent("RDO-EV2", 6, "1", GALLALIACalendarType.PERSONAL, 100, 200));
+            CalendarSyncStatus.removeEvent(CalendarSyncStatus.addEvent("RDO-EV3", 7, "1", GALLALIACalendarType.PERSONAL, 100, 200));
+            Assert.Null(CalendarSyncStatus.getEventStatusFromDb(7, "1", GALLALIACalendarType.PERSONAL));
+            CalendarSyncStatus.addCalendar("RDO-CAL2", "Two", Calendar("2"));
+            Assert.True(CalendarSyncStatus.removeCalendar(Tuple.Create("2", GALLALIACalendarType.PERSONAL)));
+            Assert.Null(CalendarSyncStatus.getCalendarStatusFromDb("2", GALLALIACalendarType.PERSONAL));
 
             CalendarSyncStatus.loadCalendarStatusList();
             CalendarStatus calendar = CalendarSyncStatus.getCalendarStatus("1", GALLALIACalendarType.PERSONAL);
@@ -146,6 +154,7 @@ public class StatusTests
 
         files.setAddressBook("", "D1", "RDO-NEW");
         files.unsetAddressBook("PA9");
+        Assert.False(files.setEntry("PA9", new EntryStatus("C91", "RDO-C91")));
         var again = new SyncStatus(file);
         Assert.True(again.load());
         Assert.Equal(new[] { "" }, again.AdbList.Select(a => a.adbId));

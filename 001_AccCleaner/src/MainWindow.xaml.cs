@@ -49,7 +49,7 @@ namespace AccCleaner
                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     bakPath.Text = dlg.SelectedPath;
-                    Log.Write(LogLevel.DEBUG, "Bakup folder is set to: {0}",bakPath);
+                    Log.Write(LogLevel.DEBUG, "Bakup folder is set to: {0}",bakPath.Text);
                 }
             }
         }

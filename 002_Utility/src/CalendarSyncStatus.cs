@@ -115,7 +115,7 @@ namespace Utility
       // The entry goes into memory before the database insert. If the insert fails, it is only
       // logged, so the in-memory entry stays.
       CalendarStatusList.Add(newcalendar);
-      // add to database
+      // add to database; the insert sets nCalendarStatusDbID to the new row's id
       InsertCalendarToDb(newcalendar);
       // Events are read from the database by the entry's nCalendarStatusDbID, not created empty.
       newcalendar.stEventStatusList = getEventStatusListFromDb(newcalendar.nCalendarStatusDbID);
@@ -123,14 +123,14 @@ namespace Utility
     }
 
     /// <summary>
-    /// The calendar is read from the database rather than from memory, so the returned object is a
-    /// separate instance and nCalendarStatusDbID is the stored row ID. Returns null when no
-    /// calendar row matches the ID and type.
+    /// The calendar is taken from memory, and from the database only when memory has none, so the
+    /// event joins the list that later lookups read. Returns null when no calendar matches the ID
+    /// and type.
     /// </summary>
     public static EventStatus addEvent(string entryID, int eventID, string calendarID, GALLALIACalendarType type, int last_modify_time, int last_sync_time, List<int> ex_dates = null)
     {
       // db operate first to avoid addCalevent and addevent deadlock.
-      CalendarStatus calendar = getCalendarStatusFromDb(calendarID, type);
+      CalendarStatus calendar = getCalendarStatus(calendarID, type) ?? getCalendarStatusFromDb(calendarID, type);
       if(calendar==null)
       {
         return null;
@@ -591,6 +591,7 @@ namespace Utility
           cmd.Parameters.AddWithValue("@sDisplayNameAtOutlook", calStatus.sDisplayNameAtOutlook);
           cmd.Parameters.AddWithValue("@sRDOEntryID", calStatus.sRDOEntryID);
           cmd.ExecuteNonQuery();
+          calStatus.nCalendarStatusDbID = (int)StatusDatabase.conn.LastInsertRowId;
           Log.Write(LogLevel.DEBUG, "insert calendar success, RDO Id : {0}", calStatus.sRDOEntryID);
         }
       }
@@ -754,7 +755,7 @@ namespace Utility
       if (eventStatus == null) return;
       try
       {
-        var cmd = StatusDatabase.conn.CreateCommand();
+        using var cmd = StatusDatabase.conn.CreateCommand();
         cmd.CommandText = @"
                     UPDATE Event SET
                         nLastModifyTime = @nLastModifyTime,
@@ -799,7 +800,7 @@ namespace Utility
       if (eventStatus == null) return;
       try
       {
-        var cmd = StatusDatabase.conn.CreateCommand();
+        using var cmd = StatusDatabase.conn.CreateCommand();
         cmd.CommandText = @"
                     INSERT INTO Event (
                         ExDates,
@@ -832,6 +833,7 @@ namespace Utility
         cmd.Parameters.AddWithValue("@sRDOEntryID", eventStatus.sRDOEntryID);
         cmd.Parameters.AddWithValue("@nCalendarStatusDbID", eventStatus.nCalendarStatusDbID);
         cmd.ExecuteNonQuery();
+        eventStatus.nEventStatusDbID = (int)StatusDatabase.conn.LastInsertRowId;
         Log.Write(LogLevel.DEBUG, "add event status success, GALLALIA event id : {0}, RDO id : {1}", eventStatus.nGALLALIAEventID, eventStatus.sRDOEntryID);
       }
       catch (SQLiteException e)

@@ -90,7 +90,7 @@ namespace Utility
             new GALLALIATimeZoneInfo("Asia/Kathmandu", null, 5 * 3600 + 45 * 60),
             new GALLALIATimeZoneInfo("Indian/Chagos", null, 6 * 3600),
             new GALLALIATimeZoneInfo("Indian/Cocos", null, 6 * 3600 + 30 * 60),
-            new GALLALIATimeZoneInfo("Indian/Cocos", null, 7 * 3600),
+            new GALLALIATimeZoneInfo("Asia/Bangkok", null, 7 * 3600),
             new GALLALIATimeZoneInfo("Asia/Taipei", "Taipei Standard Time", 8 * 3600),
             new GALLALIATimeZoneInfo("Asia/Tokyo", "Tokyo Standard Time", 9 * 3600),
             new GALLALIATimeZoneInfo("Australia/Adelaide", null, 9 * 3600 + 30 * 60),
@@ -115,7 +115,7 @@ namespace Utility
             catch (Exception e)
             {
                 Log.Write(LogLevel.ERROR, "Cannot find timezone of offset " + offset + " due to " + e.ToString());
-                return timezones.Item("Taipei Standard Time");
+                return timezones?.Item("Taipei Standard Time");
             }
         }
 

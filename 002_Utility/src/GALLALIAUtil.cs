@@ -59,12 +59,12 @@ namespace Utility
             {
                 enforceUriToHttps();
             }
-            string result = Util.POST(uri, "/cgi-bin/cgi_api", "API_NAME=Core.HomeServiceGet&user_id=" + Settings.account.sEmail, null);
+            string result = Util.POST(uri, "/cgi-bin/cgi_api", "API_NAME=Core.HomeServiceGet&user_id=" + Uri.EscapeDataString(Settings.account.sEmail), null);
             if (result != null)
             {
                 UriBuilder ub = new UriBuilder(uri);
                 M2KAPILoginResult temp = Util.Deserialize<M2KAPILoginResult>(result);
-                if (temp.data != null)
+                if (temp?.data != null)
                 {
                     ub.Host = temp.data;
                     uri = ub.Uri;
@@ -75,7 +75,7 @@ namespace Utility
                 enforceUriToHttps();
             }
             string account = (Settings.account.sEmployeeID != null) ? Settings.account.sEmployeeID : Settings.account.sEmail;
-            result = Util.POST(uri, "/cgi-bin/cgi_api", "API_NAME=Core.Login&API_PUBLIC=1&user_id=" + account + "&password=" + Uri.EscapeDataString(Settings.account.sPassword) + "&vers=2&CLIENT_TOKEN=" + Settings.account.sToken, null);
+            result = Util.POST(uri, "/cgi-bin/cgi_api", "API_NAME=Core.Login&API_PUBLIC=1&user_id=" + Uri.EscapeDataString(account) + "&password=" + Uri.EscapeDataString(Settings.account.sPassword) + "&vers=2&CLIENT_TOKEN=" + Uri.EscapeDataString(Settings.account.sToken ?? ""), null);
             if (result != null)
             {
                 if (result.Contains("\"key\""))
@@ -109,7 +109,7 @@ namespace Utility
                 else
                 {
                     M2KAPILoginResult temp = Util.Deserialize<M2KAPILoginResult>(result);
-                    if (!string.IsNullOrWhiteSpace(temp.data))
+                    if (!string.IsNullOrWhiteSpace(temp?.data))
                     {
                         Cookie c = new Cookie("key", temp.data, null, uri.Host);
                         _cookies.Add(c);
@@ -119,7 +119,7 @@ namespace Utility
                     }
                     else
                     {
-                        if (temp.status.code == 65538)
+                        if (temp?.status.code == 65538)
                         {
                             Log.Write(LogLevel.INFO, "API Login failed, password error");
                             return GALLALIAErrorNum.ERR_PASSWORD;
@@ -442,7 +442,7 @@ namespace Utility
             }
             catch (Exception)
             {
-                Log.Write(LogLevel.ERROR, "Setting Encrypted Connection failed : {0}", uri.ToString());
+                Log.Write(LogLevel.ERROR, "Setting Encrypted Connection failed : {0}", uri?.ToString());
             }
             
         }

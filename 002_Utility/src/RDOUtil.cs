@@ -116,8 +116,8 @@ namespace Utility
 
             try
             {
-                // On a store failure the session is kept, so checkSession still passes while
-                // _store is null.
+                // On a store failure the session is kept, but checkSession fails while _store is
+                // null.
                 _store = _session.GetStoreFromID(store, Type.Missing);
             }
             catch (Exception ex)
@@ -280,8 +280,12 @@ namespace Utility
             }
 
             var calendar = getGALLALIACalendarByEntryID(calendar_entryID);
+            if (calendar == null)
+            {
+                errorNum = RDOUtilError.ERR_MISSING_CALENDAR;
+                return false;
+            }
             RDOAppointmentItem targetItem = null;
-            // If the calendar ID is unknown, calendar is null and this throws.
             foreach (RDOAppointmentItem subItem in calendar.Items)
             {
                 if (subItem.EntryID == entryID)
@@ -402,10 +406,11 @@ namespace Utility
             try
             {
                 var defaultCalendar = _store.GetDefaultFolder(rdoDefaultFolders.olFolderCalendar);
-                foreach (RDOFolder subCalendar in defaultCalendar.Folders)
+                // Walks from the last folder back, so a deletion does not move the ones still to come.
+                for (int i = defaultCalendar.Folders.Count; i >= 1; i--)
                 {
-                    // Only folders tagged "mail2000" by this class are deleted. Deleting while the
-                    // loop runs over the same collection can skip entries.
+                    RDOFolder subCalendar = defaultCalendar.Folders[i];
+                    // Only folders tagged "mail2000" by this class are deleted.
                     if (subCalendar.Description == "mail2000")
                     {
                         subCalendar.Delete();
@@ -447,8 +452,7 @@ namespace Utility
         
         public static RDOFolder getGALLALIACalendarByEntryID(string entryID)
         {
-            if (_session == null || string.IsNullOrEmpty(entryID)) return null;
-            // Needs _store to be set once _session exists, because a null _store throws here.
+            if (!checkSession() || string.IsNullOrEmpty(entryID)) return null;
             if (entryID == _store.GetDefaultFolder(rdoDefaultFolders.olFolderCalendar).EntryID)
             {
                 return _store.GetDefaultFolder(rdoDefaultFolders.olFolderCalendar);
@@ -564,7 +568,7 @@ namespace Utility
                             // the last such weekday.
                             pattern.Instance = num == -1 ? 5 : num;
                         }
-                        else if (occurance > 0)
+                        else if (occurance > 0 || occurance == -1)
                         {
                             pattern.RecurrenceType = rdoRecurrenceType.olRecursMonthNth;
                             pattern.DayOfWeekMask = weekMask;
@@ -863,6 +867,7 @@ namespace Utility
             {
                 targetCalendar = _session.GetDefaultFolder(rdoDefaultFolders.olFolderCalendar);
                 targetCalendar.Description = "mail2000";
+                targetCalendar.Save();
                 if (CalendarSyncStatus.addCalendar(targetCalendar.EntryID, targetCalendar.Name, M2Kcalendar) == null)
                 {
                     Log.Write(LogLevel.ERROR, "Cannot set default calendar as sync target");
@@ -875,21 +880,20 @@ namespace Utility
             {
                 try
                 {
-                    // Each pass tries the next suffixed name. A name collision (0x80040604) or a
-                    // failed status insert raises tryNum and tries again. Any other COM error ends
-                    // with ERR_RDO_ERROR. If addCalendar keeps returning null, the loop never
-                    // stops.
+                    // Each pass tries the next suffixed name. A name collision (0x80040604) raises
+                    // tryNum and tries again. Any other COM error ends with ERR_RDO_ERROR.
                     targetCalendar = defaultCalendar.Folders.Add(M2Kcalendar.getNameInOutlook(tryNum));
                     copyDataFromGallaliaCalendar(M2Kcalendar, targetCalendar);
-                    // When addCalendar returns null, the folder created on this pass is left in
-                    // the store before the next try.
+                    // When addCalendar returns null, the folder created on this pass is removed again.
                     if (CalendarSyncStatus.addCalendar(targetCalendar.EntryID, targetCalendar.Name, M2Kcalendar) != null)
                     {
                         return true;
                     }
                     else
                     {
-                        tryNum++;
+                        targetCalendar.Delete();
+                        Log.Write(LogLevel.ERROR, "Cannot set calendar {0} as sync target", M2Kcalendar.sDisplayName);
+                        return false;
                     }                
                 }
                 catch (COMException ex)
@@ -970,7 +974,7 @@ namespace Utility
         }
         private static bool checkSession()
         {
-            return _session != null;
+            return _session != null && _store != null;
         }
 
         public static bool copyDataFromRDOItemToRDOItemWithoutRecur(RDOAppointmentItem source, RDOAppointmentItem target)

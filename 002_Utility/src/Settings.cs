@@ -155,11 +155,11 @@ namespace Utility
                 }
                 return true;
             }
-            catch (Exception)
+            catch (Exception e)
             {
                 // Any exception, including from the shortcut step after the settings were saved,
-                // is reported only as false.
-                Log.Write(LogLevel.ERROR, "create fail.");
+                // is logged and reported as false.
+                Log.Write(LogLevel.ERROR, "create fail. {0}", e.ToString());
                 return false;
             }
         }

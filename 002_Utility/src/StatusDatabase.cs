@@ -122,7 +122,8 @@ namespace Utility
                     cmd.ExecuteNonQuery();
                 }
             } catch (SQLiteException e) {
-                Log.Write(LogLevel.INFO, "Create event table failed : {0}", e.ToString());
+                Log.Write(LogLevel.ERROR, "Create event table failed : {0}", e.ToString());
+                throw;
             }
         }
 

@@ -26,7 +26,7 @@ namespace Utility
         }
 
         /// <summary>
-        /// Returns false without touching fields when the file is missing or blank.
+        /// Returns false without touching fields when the file is missing, blank or not valid JSON.
         /// </summary>
         public bool loadFromFile(String path)
         {
@@ -34,7 +34,8 @@ namespace Utility
             if (String.IsNullOrWhiteSpace(jsonStr))
                 return false;
             SyncDataSetting setting = Util.Deserialize<SyncDataSetting>(jsonStr);
-            // If the JSON fails to parse, Deserialize returns null and this throws.
+            if (setting == null)
+                return false;
             cloneSetting(setting);
             return true;
         }

@@ -135,9 +135,10 @@ namespace Utility
             }
             catch (Exception e)
             {
+                errorNo = ErrorNum.ERR_FILE;
                 Log.Write(LogLevel.ERROR, "Write file {0} failed ({1})", path, e.ToString());
+                return false;
             }
-            // Returns true even when the write throws; only bad arguments return false.
             return true;
         }
 
@@ -240,13 +241,12 @@ namespace Utility
 
                 if (method != "GET")
                 {
-                    String requestBody = objToParam(obj);
-                    // ContentLength counts characters, which equals bytes only because the body is
-                    // written as ASCII.
+                    // The body is sent as UTF-8; ContentLength counts its bytes.
+                    byte[] requestBody = Encoding.UTF8.GetBytes(objToParam(obj));
                     request.ContentLength = requestBody.Length;
-                    using (StreamWriter output = new StreamWriter(request.GetRequestStream(), Encoding.ASCII))
+                    using (Stream output = request.GetRequestStream())
                     {
-                        output.Write(requestBody);
+                        output.Write(requestBody, 0, requestBody.Length);
                     }
                 }
 
@@ -259,6 +259,7 @@ namespace Utility
             }
             catch (WebException e)
             {
+                e.Response?.Close();
                 Log.Write(LogLevel.ERROR, String.Format("Exception in {0}: {1}", method, e.ToString()));
                 errorNo = ErrorNum.ERR_CONNECTION;
                 return null;
@@ -272,8 +273,8 @@ namespace Utility
         }
 
         /// <summary>
-        /// Builds name=value&amp; pairs from public readable int and string properties, unencoded;
-        /// zero ints and blank strings are left out, and the trailing &amp; is kept.
+        /// Builds name=value&amp; pairs from public readable int and string properties, with string
+        /// values URL-encoded; zero ints and blank strings are left out, and the trailing &amp; is kept.
         /// </summary>
         private static String objToParam(object obj)
         {
@@ -295,7 +296,7 @@ namespace Utility
                 else if (pInfo.PropertyType == typeof(String))
                 {
                     if (!String.IsNullOrWhiteSpace(Convert.ToString(pInfo.GetValue(obj, null))))
-                        requestBody.Append(String.Format("{0}={1}&", pInfo.Name, pInfo.GetValue(obj, null).ToString()));
+                        requestBody.Append(String.Format("{0}={1}&", pInfo.Name, Uri.EscapeDataString(pInfo.GetValue(obj, null).ToString())));
                 }
             }
             return requestBody.ToString();

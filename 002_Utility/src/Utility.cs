@@ -37,6 +37,7 @@ namespace Utility
             for (int i = 0; i < 10; i++) {
                 try {
                     File.AppendAllText(LogFileName, output + Environment.NewLine, Encoding.UTF8);
+                    exception = null;
                 } catch (Exception e) { exception = e.ToString(); continue; } 
                 break;
             }
@@ -619,7 +620,7 @@ namespace Utility
             }
             catch(Exception e)
             {
-                //sending without authentication is failed, try with authentication
+                //sending without authentication is failed, try with authentication over TLS
                 Log.Write(LogLevel.ERROR, "send mail fail due to {0}", e.ToString());
                 try
                 {
@@ -627,15 +628,19 @@ namespace Utility
                     auth.UserName = Settings.account.sEmail;
                     auth.Password = Settings.account.sPassword;
                     smtp.Credentials = auth;
+                    smtp.EnableSsl = true;
                     smtp.Send(message);
                 }
                 catch(Exception e2)
                 {
                     Log.Write(LogLevel.ERROR, "send mail fail again due to {0}", e2.ToString());
+                    smtp.Dispose();
+                    message.Dispose();
                     return false;
                 }
             }
             smtp.Dispose();
+            message.Dispose();
             return true;
         }
     }

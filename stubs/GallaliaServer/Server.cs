@@ -102,7 +102,9 @@ namespace GallaliaServer
                 }
                 try
                 {
-                    string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                    // Raw UTF-8 in a form value is percent-encoded first, as Mono's form parser
+                    // reads only ASCII.
+                    string body = Regex.Replace(new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd(), "[^\\x00-\\x7F]+", m => Uri.EscapeDataString(m.Value));
                     string reply;
                     lock (gate)
                         reply = Handle(context.Request, body).ToString(Newtonsoft.Json.Formatting.None);

@@ -5,10 +5,12 @@ using System.Runtime.InteropServices;
 namespace IWshRuntimeLibrary
 {
     /// <summary>
-    /// Late-bound COM view of a Windows Script Host shortcut; the DispId values must match the WSH
-    /// type library or property calls reach the wrong member.
+    /// Late-bound COM view of a Windows Script Host shortcut: calls go through IDispatch by DispId,
+    /// as the interface lists only some members. The DispId values must match the WSH type library
+    /// or property calls reach the wrong member.
     /// </summary>
     [ComImport]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [DefaultMember("FullName")]
     [Guid("F935DC23-1CF0-11D0-ADB9-00C04FD58A0B")]
     public interface IWshShortcut

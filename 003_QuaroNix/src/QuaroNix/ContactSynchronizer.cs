@@ -126,10 +126,13 @@ namespace QuaroNix
                 // An empty book id gets the fixed default name instead of the server name.
                 string abName = (gallaliaAddressBook.adb_id == "") ? defaultName : gallaliaAddressBook.adb_name;
                 // No stored root, or the stored id no longer resolves: a new root folder is
-                // created and its pairing with the server root entry is stored.
+                // created and its pairing with the server root entry is stored. Without a server
+                // root entry nothing is created.
                 if (abRootFolder == null)
                 {
                     GALLALIAAddressBookEntry rootEntry = M2KAPI.getRootDirectoryEntry(adbId);
+                    if (rootEntry == null)
+                        return false;
                     try
                     {
                         abRootFolder = contactsFolder.Folders.Add(RDOEntryHendler.getUniqueFolderName(contactsFolder, abName));
@@ -557,7 +560,9 @@ namespace QuaroNix
                 if (Settings.conf != null && Settings.conf.bCompatibilityMode)
                 {//駭進的作法(刪除重新同步)，cc於遷移時，遷移聯絡人會造成圖片遺失(顯示空白)
                     delRdoEntry(adbId, status);
-                    addRdoEntry(adbId, mEntry);
+                    // A failed delete keeps the status, and the contact is replaced next pass.
+                    if (syncStatus.getEntryByGALLALIAStatusId(adbId, mEntry.statusId) == null)
+                        addRdoEntry(adbId, mEntry);
                     return;
                 }
                 else

@@ -121,9 +121,8 @@ namespace QuaroNix
         {
             get
             {
-                // A parent_id starting with '/' names a local folder path; an empty parent_id
-                // would throw here.
-                if (parent_id != null &&
+                // A parent_id starting with '/' names a local folder path.
+                if (!string.IsNullOrEmpty(parent_id) &&
                     parent_id.ToCharArray()[0] == '/')
                 {
                     int pos = parent_id.IndexOf('@');

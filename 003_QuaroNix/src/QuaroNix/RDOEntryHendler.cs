@@ -46,7 +46,7 @@ namespace QuaroNix
                 var mail = (RDOMail)folder.Items.Item(i);
 
                 //如果不是联系人，则跳过
-                if (mail.MessageClass != "IPM.Contact")
+                if (!mail.MessageClass.StartsWith("IPM.Contact"))
                 {
                     continue;
                 }
@@ -112,10 +112,10 @@ namespace QuaroNix
         {
             if (folder.Folders.Count > 0)
             {
-                // Children are deleted before their parent.
-                foreach (var item in folder.Folders)
+                // Children are deleted before their parent, from the last one back.
+                for (int i = folder.Folders.Count; i >= 1; i--)
                 {
-                    var subFolder = (RDOFolder)item;
+                    var subFolder = (RDOFolder)folder.Folders.Item(i);
                     removeFolder(subFolder);
                 }
             }

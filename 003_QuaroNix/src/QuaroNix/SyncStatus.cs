@@ -113,6 +113,7 @@ namespace QuaroNix
 			Util.deleteFile(getPath(adbId));
 
 			idList.Remove(adbId);
+			adbList.RemoveAll(x => x.adbId == adbId);
 
 			Util.writeToFile(Util.Serialize<List<String>>(idList), file, false);
 		}
