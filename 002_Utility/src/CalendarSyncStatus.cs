@@ -129,7 +129,7 @@ namespace Utility
     /// </summary>
     public static EventStatus addEvent(string entryID, int eventID, string calendarID, GALLALIACalendarType type, int last_modify_time, int last_sync_time, List<int> ex_dates = null)
     {
-      // db operate first to avoid addCalevent and addevent deadlock.
+      // The calendar in memory, read from the db only when memory has none.
       CalendarStatus calendar = getCalendarStatus(calendarID, type) ?? getCalendarStatusFromDb(calendarID, type);
       if(calendar==null)
       {
