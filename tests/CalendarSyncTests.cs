@@ -61,6 +61,7 @@ public class CalendarSyncTests
             calls = env.Server.Calls.Count;
             env.SyncCalendar();
             Assert.Equal(calls, env.Server.Calls.Count);
+            Assert.Equal(items, env.Calendar.Items.Count);
 
             // The seed's attendee reads "MAILTO:"; it goes back up with one lowercase scheme.
             review.Location = "Room 4";
