@@ -61,8 +61,8 @@ namespace AccCleaner
                 // One folder per run, named to the second with 14 digits; two runs in the same
                 // second share it.
                 var bak_path = Path.Combine(bakPath.Text, DateTime.Now.ToString("yyyyMMddHHmmss"));
-                var sourcefile = (string)null;
-                var destfile = (string)null;
+                string sourcefile = null;
+                string destfile = null;
                 // If Outlook cannot be closed, no folder is created and no file is moved.
                 if (!CloseOutlook())
                 {

@@ -387,7 +387,7 @@ namespace Utility
         {
             try
             {
-                RDOMail rdoMail = (RDOMail)RDOUtil.Store.GetMessageFromID(status.sRDOEntryID);
+                RDOMail rdoMail = RDOUtil.Store.GetMessageFromID(status.sRDOEntryID);
                 rdoMail.Delete();
                 CalendarSyncStatus.removeEvent(status);
             }
@@ -405,7 +405,7 @@ namespace Utility
         {
             try
             {
-                RDOMail rdoMail = (RDOMail)RDOUtil.Store.GetMessageFromID(rdoEvent.id);
+                RDOMail rdoMail = RDOUtil.Store.GetMessageFromID(rdoEvent.id);
                 rdoMail.Delete();
             }
             catch (Exception e)
@@ -473,7 +473,7 @@ namespace Utility
         {
             try
             {
-                RDOMail rdoMail = (RDOMail)RDOUtil.Store.GetMessageFromID(rdoEvent.id);
+                RDOMail rdoMail = RDOUtil.Store.GetMessageFromID(rdoEvent.id);
                 rdoMail.Delete();
             }
             catch (Exception e)

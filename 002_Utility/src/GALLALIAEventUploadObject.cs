@@ -52,7 +52,7 @@ namespace Utility
             {
                 this.organizer = item.SenderEmailAddress;
             }
-            this.offset = ((int)item.StartTimeZone.Bias * -60).ToString();
+            this.offset = (item.StartTimeZone.Bias * -60).ToString();
             this.send_meeting_mail = false;
             this.lang = "tw";
 
@@ -66,14 +66,14 @@ namespace Utility
                      dtstart < item.StartTimeZone.StandardDate)
             {
                 int actualNowBias = (item.StartTimeZone.Bias + item.StartTimeZone.DaylightBias);
-                offset = ((int)actualNowBias * -60).ToString();
+                offset = (actualNowBias * -60).ToString();
                 this.timezone_dtstart = FormatConvert.convertOffsetToGALLALIATimeZoneName(actualNowBias * -60) + "@" + offset;
                 this.timezone_dtend = FormatConvert.convertOffsetToGALLALIATimeZoneName(actualNowBias * -60) + "@" + offset;
             }
             else
             {
-                this.timezone_dtstart = FormatConvert.convertOffsetToGALLALIATimeZoneName((int)item.StartTimeZone.Bias * -60) + "@" + offset;
-                this.timezone_dtend = FormatConvert.convertOffsetToGALLALIATimeZoneName((int)item.StartTimeZone.Bias * -60) + "@" + offset;
+                this.timezone_dtstart = FormatConvert.convertOffsetToGALLALIATimeZoneName(item.StartTimeZone.Bias * -60) + "@" + offset;
+                this.timezone_dtend = FormatConvert.convertOffsetToGALLALIATimeZoneName(item.StartTimeZone.Bias * -60) + "@" + offset;
             }
 
             if (item.ReminderMinutesBeforeStart >= 0 && item.ReminderSet)

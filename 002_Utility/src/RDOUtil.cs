@@ -164,7 +164,6 @@ namespace Utility
                 errorNum = RDOUtilError.ERR_NEED_PROFILE;
                 return false;
             }
-            Tuple<string, GALLALIACalendarType> calendarKey = new Tuple<string, GALLALIACalendarType>( M2Kcalendar.sID, M2Kcalendar.Type);
 
             if (string.IsNullOrWhiteSpace(CalendarSyncStatus.GALLALIACalendarIDToEntryID(M2Kcalendar.sID, M2Kcalendar.Type)))
             {
@@ -381,7 +380,6 @@ namespace Utility
             if (currentCalendar != null)
             {
                 currentCalendarAppointments = currentCalendar.Items;
-                int count = currentCalendarAppointments.Count;
             }
             return currentCalendarAppointments;
         }
@@ -487,9 +485,8 @@ namespace Utility
             {
                 item.AllDayEvent = false;
                 // Integer division by 60 turns the second timestamps into minutes. Example: 5400
-                // seconds gives 90. The sum is cast to int before dividing, so it is limited to
-                // the int range.
-                item.Duration = (int)(GALLALIAEvent.nDtend - GALLALIAEvent.nDtstart) / 60;
+                // seconds gives 90.
+                item.Duration = (GALLALIAEvent.nDtend - GALLALIAEvent.nDtstart) / 60;
                 // sOffset must parse as an int. A null value gives 0, and a non-numeric string
                 // throws before the item is saved.
                 item.StartTimeZone = FormatConvert.getRDOTimezoneFromOffset(Convert.ToInt32(GALLALIAEvent.sOffset));
@@ -705,7 +702,7 @@ namespace Utility
             result.Append('0', 40);
             // BitConverter writes the uint in machine byte order, little-endian on .NET Framework,
             // so 15 becomes "0F000000".
-            result.Append(BitConverter.ToString(BitConverter.GetBytes((uint)sizeOfAppendingUIDField)).Replace("-", ""));
+            result.Append(BitConverter.ToString(BitConverter.GetBytes(sizeOfAppendingUIDField)).Replace("-", ""));
             result.Append("7643616C2D55696401000000");
             result.Append(hexUID);
 

@@ -166,8 +166,7 @@ namespace Utility
 
             try
             {
-                 bool ret = System.IO.File.Exists(path);
-                 return ret;
+                 return System.IO.File.Exists(path);
             }
             catch (Exception e)
             {

@@ -35,8 +35,7 @@ namespace QuaroNix
         public string getPath(string adbId)
         {
             string user = (adbId == "") ? Settings.account.sEmail : adbId;
-            string file1 = string.Format("{0}_{1}", file, user);
-            return file1;
+            return string.Format("{0}_{1}", file, user);
         }
 
         /// <summary>

@@ -28,7 +28,7 @@ namespace QuaroNix
         public string gallaliaId {
             get
             {
-                if (id.ToCharArray()[0] == '/'  //GALLALIA
+                if (id[0] == '/'  //GALLALIA
                     && id.LastIndexOf('#') > 0) //=> /#adbId#entryId
                     return id.Substring(id.LastIndexOf('#') + 1);
                 return id;

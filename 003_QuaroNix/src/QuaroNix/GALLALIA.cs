@@ -267,7 +267,7 @@ namespace QuaroNix {
             // found, in the copy already shortened by it. With no first match the search starts at 0.
             RDOPropertyToGALLALIA(mContact.tel, telList, rContact.Home2TelephoneNumber, x => x.property_type == M2KPType.HOME_TEL.ToString("d"), new GALLALIAProperty<string>() { property_type = M2KPType.HOME_TEL.ToString("d") }, Math.Max(index, 0));
 
-            index = RDOPropertyToGALLALIA(mContact.tel, telList, rContact.BusinessTelephoneNumber, x => x.property_type == M2KPType.WORK_TEL.ToString("d"), new GALLALIAProperty<string>() { property_type = M2KPType.WORK_TEL.ToString("d") }); ;
+            index = RDOPropertyToGALLALIA(mContact.tel, telList, rContact.BusinessTelephoneNumber, x => x.property_type == M2KPType.WORK_TEL.ToString("d"), new GALLALIAProperty<string>() { property_type = M2KPType.WORK_TEL.ToString("d") });
             RDOPropertyToGALLALIA(mContact.tel, telList, rContact.Business2TelephoneNumber, x => x.property_type == M2KPType.WORK_TEL.ToString("d"), new GALLALIAProperty<string>() { property_type = M2KPType.WORK_TEL.ToString("d") }, Math.Max(index, 0));
 
             // A mobile number can match any of the three cell types on the server. A newly added
@@ -419,9 +419,9 @@ namespace QuaroNix {
             int propIndex = 0;
             foreach(var x in propertyList) {
                 if(typeof(T) == typeof(GALLALIAAddress)) {
-                    // This branch runs only when T is GALLALIAAddress, so the conversion just recasts
-                    // the value to reach its parts.
-                    var add = (GALLALIAAddress)Convert.ChangeType(x.value, typeof(T));
+                    // This branch runs only when T is GALLALIAAddress, so the value is recast to
+                    // reach its parts.
+                    var add = (GALLALIAAddress)(object)x.value;
                     if(add.address != null) {
                         param.Add("address" + "_" + propIndex, add.address);
                     }

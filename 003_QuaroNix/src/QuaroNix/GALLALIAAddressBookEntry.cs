@@ -52,7 +52,7 @@ namespace QuaroNix
             {
                 // Only contacts under a '/'-rooted parent get the "status#id" form; parent_id must
                 // be non-empty here.
-                if (type == "contact" && parent_id.ToCharArray()[0] == '/')
+                if (type == "contact" && parent_id[0] == '/')
                 {
                     int pos = parent_id.IndexOf('@');
                     string status = parent_id;
@@ -90,7 +90,7 @@ namespace QuaroNix
                     _display = nickname;
 
                     // Status directories have path-like nicknames; "/a/b@x" displays as "b".
-                    if (etype == EntryType.directory && parent_id.ToCharArray()[0] == '/')
+                    if (etype == EntryType.directory && parent_id[0] == '/')
                     {
                         int pos;
                         pos = nickname.LastIndexOf('/');

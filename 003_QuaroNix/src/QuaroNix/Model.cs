@@ -123,7 +123,7 @@ namespace QuaroNix
             {
                 // A parent_id starting with '/' names a local folder path.
                 if (!string.IsNullOrEmpty(parent_id) &&
-                    parent_id.ToCharArray()[0] == '/')
+                    parent_id[0] == '/')
                 {
                     int pos = parent_id.IndexOf('@');
                     // Drops the '@' suffix, so "/a/b@x" with contact "C1" gives "/a/b#C1".

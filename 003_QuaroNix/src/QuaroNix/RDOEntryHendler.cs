@@ -11,7 +11,7 @@ namespace QuaroNix
         // 获取联系人列表
         public static List<RDOEntry> getEntryList(string rdoid)
         {
-            var folder = (Redemption.RDOFolder)RDOUtil.Store.GetFolderFromID(rdoid);
+            var folder = RDOUtil.Store.GetFolderFromID(rdoid);
 
             var list = new List<RDOEntry>();
 
@@ -30,7 +30,7 @@ namespace QuaroNix
             // 1. push directory
             for (int i = 1; i <= folder.Folders.Count; ++i)
             {
-                var subFolder = (RDOFolder)folder.Folders.Item(i);
+                var subFolder = folder.Folders.Item(i);
 
                 list.Add(new RDOEntry {
                     type = EntryType.directory,
@@ -43,7 +43,7 @@ namespace QuaroNix
             // 2. push contact
             for(int i = 1; i <= folder.Items.Count; ++i)
             {
-                var mail = (RDOMail)folder.Items.Item(i);
+                var mail = folder.Items.Item(i);
 
                 //如果不是联系人，则跳过
                 if (!mail.MessageClass.StartsWith("IPM.Contact"))
@@ -115,7 +115,7 @@ namespace QuaroNix
                 // Children are deleted before their parent, from the last one back.
                 for (int i = folder.Folders.Count; i >= 1; i--)
                 {
-                    var subFolder = (RDOFolder)folder.Folders.Item(i);
+                    var subFolder = folder.Folders.Item(i);
                     removeFolder(subFolder);
                 }
             }
