@@ -194,7 +194,7 @@ namespace Utility
             }
             // Same rule as in addGALLALIACalendar: the default Outlook calendar keeps its own name and
             // is not rewritten.
-            if (!(0 == M2Kcalendar.Type && "1" == M2Kcalendar.sID && bUseDefaultCalendar))
+            if (!(GALLALIACalendarType.PERSONAL == M2Kcalendar.Type && "1" == M2Kcalendar.sID && bUseDefaultCalendar))
             {
                 copyDataFromGallaliaCalendar(M2Kcalendar, calendar);
             }
@@ -857,10 +857,10 @@ namespace Utility
             RDOFolder targetCalendar = null;
 
             int tryNum = 0;
-            // Personal calendar "1" (Type 0), when the default calendar is allowed, maps onto
+            // Personal calendar "1", when the default calendar is allowed, maps onto
             // Outlook's own Calendar folder and is never renamed. That folder comes from the
             // session, not from _store.
-            if ((bUseDefaultCalendar && "1" == M2Kcalendar.sID) && (0 == M2Kcalendar.Type))
+            if ((bUseDefaultCalendar && "1" == M2Kcalendar.sID) && (GALLALIACalendarType.PERSONAL == M2Kcalendar.Type))
             {
                 targetCalendar = _session.GetDefaultFolder(rdoDefaultFolders.olFolderCalendar);
                 targetCalendar.Description = "mail2000";
