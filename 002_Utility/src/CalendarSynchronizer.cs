@@ -75,19 +75,19 @@ namespace Utility
 
             // ToDictionary throws on a duplicate key, so duplicate server IDs, entry IDs or status
             // rows abort the whole sync with an exception.
-            Dictionary<int, GALLALIAEvent> gallaliaE = gallalia.ToDictionary(x => x.nID);
-            Dictionary<string, RDOEvent> I = items.ToDictionary(x => x.id);
-            Dictionary<int, EventStatus> SM2K = status.ToDictionary(x => x.nGALLALIAEventID);
-            Dictionary<string, EventStatus> SI = status.ToDictionary(x => x.sRDOEntryID);
+            Dictionary<int, GALLALIAEvent> gallaliaById = gallalia.ToDictionary(x => x.nID);
+            Dictionary<string, RDOEvent> itemById = items.ToDictionary(x => x.id);
+            Dictionary<int, EventStatus> statusByGallaliaId = status.ToDictionary(x => x.nGALLALIAEventID);
+            Dictionary<string, EventStatus> statusByRdoId = status.ToDictionary(x => x.sRDOEntryID);
             Dictionary<string, GALLALIAEvent> twoWayGALLALIA = null;
 
             // [add_id] m2k的ID不在status中，新加入事件經由m2k端
             //           -> status中oneWay事件
-            List<GALLALIAEvent> joint_gallalia_Gallalia = new List<GALLALIAEvent>();  //GALLALIA roaming add joint
+            List<GALLALIAEvent> add_id_gallalia = new List<GALLALIAEvent>();  //GALLALIA roaming add joint
             // [mod_id] status與m2k的ID共有，但（lastmodifytime & last synctime）不匹配，在M2K方的事件被修改。  
             List<GALLALIAEvent> mod_id_gallalia = new List<GALLALIAEvent>();  //gallalia roaming mod
             // [del_x_id] status中有m2k id,但m2k沒有,在M2K方的事件被刪除。
-            List<EventStatus> del_x_id_Gallalia = new List<EventStatus>();  //gallalia roaming del
+            List<EventStatus> del_x_id_gallalia = new List<EventStatus>();  //gallalia roaming del
 
             // [add_id] item的ID不在status中，新加入事件經由outlook端
             List<RDOEvent> add_id_o = new List<RDOEvent>();
@@ -97,7 +97,7 @@ namespace Utility
 
             List<EventStatus> del_x_x = new List<EventStatus>();
             List<GALLALIAEvent> rollback_gallalia = new List<GALLALIAEvent>();
-            List<EventStatus> gallalia_Add = new List<EventStatus>();
+            List<EventStatus> stale_status = new List<EventStatus>();
             List<RDOEvent> rollback_o = new List<RDOEvent>();
             List<GALLALIAEvent> del_x_id_twoWay = new List<GALLALIAEvent>();
             List<GALLALIAEvent> rollback_i = new List<GALLALIAEvent>();
@@ -108,9 +108,9 @@ namespace Utility
             // new events added from M2KE server, the gallaliaEvent may not exist in Outlook client, it Needs to add 
             foreach (GALLALIAEvent _item in gallalia)
             {
-                if (!SM2K.ContainsKey(_item.nID))
+                if (!statusByGallaliaId.ContainsKey(_item.nID))
                 {
-                    joint_gallalia_Gallalia.Add(_item);
+                    add_id_gallalia.Add(_item);
                 }
             }
             // step 1-2. process the TWO_WAY item reference
@@ -119,7 +119,7 @@ namespace Utility
                 // Server events not yet tracked in the status, keyed by UID; for duplicate UIDs
                 // only the first is kept. This is null in one-way mode and is only read inside
                 // isTwoWay() branches.
-                twoWayGALLALIA = joint_gallalia_Gallalia.ToLookup(x => x.sUID).ToDictionary(x => x.Key, x => x.First());
+                twoWayGALLALIA = add_id_gallalia.ToLookup(x => x.sUID).ToDictionary(x => x.Key, x => x.First());
             }
 
             //step 2. check for items looking for missed in gallaliaEvent 
@@ -127,7 +127,7 @@ namespace Utility
             foreach (RDOEvent _item in items)
             {
                 // 1.only one to one 2.Roaming Outlook & GALLALIA event 
-                if (!SI.ContainsKey(_item.id))
+                if (!statusByRdoId.ContainsKey(_item.id))
                 {
                     if (isTwoWay())
                     {
@@ -154,7 +154,7 @@ namespace Utility
                                 else
                                 {
                                     // refresh and update 
-                                    joint_gallalia_Gallalia.Remove(e);
+                                    add_id_gallalia.Remove(e);
                                     add_id_o.Add(_item);
                                     del_x_id_twoWay.Add(e);
                                 }
@@ -177,12 +177,12 @@ namespace Utility
             // step 3. process remain 
             foreach (EventStatus _status in status)
             {
-                bool existsGALLALIA = gallaliaE.ContainsKey(_status.nGALLALIAEventID);
-                bool existsI = I.ContainsKey(_status.sRDOEntryID);
+                bool existsGALLALIA = gallaliaById.ContainsKey(_status.nGALLALIAEventID);
+                bool existsItem = itemById.ContainsKey(_status.sRDOEntryID);
 
-                GALLALIAEvent gallaliaEvent = existsGALLALIA ? gallaliaE[_status.nGALLALIAEventID] : null;
-                RDOEvent item = existsI ? I[_status.sRDOEntryID] : null;
-                if (existsGALLALIA && !existsI)
+                GALLALIAEvent gallaliaEvent = existsGALLALIA ? gallaliaById[_status.nGALLALIAEventID] : null;
+                RDOEvent item = existsItem ? itemById[_status.sRDOEntryID] : null;
+                if (existsGALLALIA && !existsItem)
                 {
                     // Gone from Outlook but still on the server: the server copy is deleted if the
                     // user may write it; otherwise the Outlook copy is recreated.
@@ -196,19 +196,19 @@ namespace Utility
                     }
 
                 }
-                else if (!existsGALLALIA && existsI)
+                else if (!existsGALLALIA && existsItem)
                 {
-                    del_x_id_Gallalia.Add(_status);
+                    del_x_id_gallalia.Add(_status);
                 }
-                else if (!existsGALLALIA && !existsI)
+                else if (!existsGALLALIA && !existsItem)
                 {
                     // Missing on both sides, so only the stale status row is dropped.
-                    gallalia_Add.Add(_status);
+                    stale_status.Add(_status);
                 }
                 else
                 {
                     //     四、检测集合的交集项
-                    //       gallaliaE 和I 存在
+                    //       gallaliaById 和 itemById 存在
                     //       1.m2k端被修改且outlook端未修改
                     //       2.m2k端未被修改额outlook端被修改
                     //       3.两端都被修改
@@ -217,19 +217,19 @@ namespace Utility
                     // The server side is compared with the last recorded server modify time, and
                     // Outlook with the last recorded local modify time. When both have changed,
                     // the later timestamp wins; on a tie Outlook wins.
-                    bool IModified = !(_status.nLastSyncTime == item.modifyTime);
+                    bool itemModified = !(_status.nLastSyncTime == item.modifyTime);
 
                     if (isTwoWay(gallaliaEvent))
                     {
-                        if (gallaliaModified && !IModified)
+                        if (gallaliaModified && !itemModified)
                         {
                             mod_id_gallalia.Add(gallaliaEvent);
                         }
-                        else if (!gallaliaModified && IModified)
+                        else if (!gallaliaModified && itemModified)
                         {
                             mod_id_o.Add(item);
                         }
-                        else if (gallaliaModified && IModified)
+                        else if (gallaliaModified && itemModified)
                         {
                             if (gallaliaEvent.nLastModifyTime > item.modifyTime)
                             {
@@ -247,7 +247,7 @@ namespace Utility
                         {
                             mod_id_gallalia.Add(gallaliaEvent);
                         }
-                        else if (IModified)
+                        else if (itemModified)
                         {
                             // A local edit to an event the user may not write is overwritten with
                             // the server version.
@@ -262,16 +262,16 @@ namespace Utility
             // zero when there is nothing to do, so progress ends at exactly 100. Example: 3
             // changes give 4 steps of 25%.
             totalChange = 1
-                + del_x_id_o.Count + del_x_id_Gallalia.Count + joint_gallalia_Gallalia.Count + mod_id_gallalia.Count
+                + del_x_id_o.Count + del_x_id_gallalia.Count + add_id_gallalia.Count + mod_id_gallalia.Count
                 + del_x_id_twoWay.Count + del_x_x.Count + add_id_o.Count + mod_id_o.Count
-                + rollback_o.Count + rollback_i.Count + rollback_gallalia.Count + gallalia_Add.Count;
+                + rollback_o.Count + rollback_i.Count + rollback_gallalia.Count + stale_status.Count;
             doneCount = 0;
 
             // Outlook deletions and server-to-Outlook adds run before any upload, so duplicate
             // copies found by UID are removed before the surviving side is pushed.
             del_x_id_o.ForEach(x => { delRdoEvent(x); updateProgress(); });
-            del_x_id_Gallalia.ForEach(x => { delRdoEvent(x); updateProgress(); });
-            joint_gallalia_Gallalia.ForEach(x => { addRdoEvent(x); updateProgress(); });
+            del_x_id_gallalia.ForEach(x => { delRdoEvent(x); updateProgress(); });
+            add_id_gallalia.ForEach(x => { addRdoEvent(x); updateProgress(); });
             mod_id_gallalia.ForEach(x => { modRdoEvent(x); updateProgress(); });
             
             del_x_id_twoWay.ForEach(x => { delGallaliaEvent(x); updateProgress(); });
@@ -282,7 +282,7 @@ namespace Utility
             rollback_o.ForEach(x => { rollbackAddEvent(x); updateProgress(); });
             rollback_i.ForEach(x => { rollbackModEvent(x); updateProgress(); });
             rollback_gallalia.ForEach(x => { rollbackDelEvent(x); updateProgress(); });
-            gallalia_Add.ForEach(x => { delStatus(x); updateProgress(); });
+            stale_status.ForEach(x => { delStatus(x); updateProgress(); });
 
             updateProgress();
             // send notification.
@@ -368,13 +368,13 @@ namespace Utility
             try
             {
                 EventStatus eventStatus = CalendarSyncStatus.getEventStatusFromDb(gallaliaEvent.nID, gallaliaCalendar.sID, gallaliaCalendar.Type);
-                RDOAppointmentItem rodAppointmentItem = (RDOAppointmentItem)RDOUtil.Store.GetMessageFromID(eventStatus.sRDOEntryID);
-                RDOUtil.copyDataFromEventToRDOItem(gallaliaEvent, rodAppointmentItem, gallaliaCalendar.Right != GALLALIACalendarRight.READ);
+                RDOAppointmentItem rdoAppointmentItem = (RDOAppointmentItem)RDOUtil.Store.GetMessageFromID(eventStatus.sRDOEntryID);
+                RDOUtil.copyDataFromEventToRDOItem(gallaliaEvent, rdoAppointmentItem, gallaliaCalendar.Right != GALLALIACalendarRight.READ);
                 // and update calendar status in sqlite
                 eventStatus.nLastModifyTime = gallaliaEvent.nLastModifyTime;
                 // Both timestamps are refreshed so the next run sees this pair as unchanged on
                 // both sides.
-                eventStatus.nLastSyncTime = Util.datetime2Timestamp(rodAppointmentItem.LastModificationTime);
+                eventStatus.nLastSyncTime = Util.datetime2Timestamp(rdoAppointmentItem.LastModificationTime);
                 CalendarSyncStatus.updateEventStatusToDb(eventStatus);
             }
             catch (Exception e)
