@@ -183,12 +183,12 @@ namespace Utility
     /// row and its events from the database. Returns false only if an exception escapes, which
     /// includes a null argument.
     /// </summary>
-    public static bool removeCalendar(CalendarStatus id, bool bDeleteMapfile = true)
+    public static bool removeCalendar(CalendarStatus calendar, bool bDeleteMapfile = true)
     {
       try
       {
-        CalendarStatusList.RemoveAll(x => x.sRDOEntryID == id.sRDOEntryID);
-        deleteCalendarStatusFromDb(id.nCalendarStatusDbID);
+        CalendarStatusList.RemoveAll(x => x.sRDOEntryID == calendar.sRDOEntryID);
+        deleteCalendarStatusFromDb(calendar.nCalendarStatusDbID);
         return true;
       }
       catch
@@ -237,14 +237,14 @@ namespace Utility
     /// The database row is deleted by nEventStatusDbID even when the parent calendar is not in
     /// memory. The in-memory match uses the client entry ID, and the method always returns true.
     /// </summary>
-    public static bool removeEvent(EventStatus eventID)
+    public static bool removeEvent(EventStatus eventStatus)
     {
-      CalendarStatus calendar = getCalendarStatusByCalendarId(eventID.nCalendarStatusDbID);
+      CalendarStatus calendar = getCalendarStatusByCalendarId(eventStatus.nCalendarStatusDbID);
       if (calendar != null && calendar.stEventStatusList != null)
       {
-        calendar.stEventStatusList.RemoveAll(x => x.sRDOEntryID == eventID.sRDOEntryID);
+        calendar.stEventStatusList.RemoveAll(x => x.sRDOEntryID == eventStatus.sRDOEntryID);
       }
-      deleteEventStatusFromDb(eventID);
+      deleteEventStatusFromDb(eventStatus);
       return true;
     }
     public static string GALLALIACalendarIDToEntryID(string calendarID, GALLALIACalendarType type)
@@ -308,10 +308,10 @@ namespace Utility
         isValid = true;
         return;
       }
-      string sSerializedPolicy = Util.readFromFile(calIDMapPath, false);
+      string sSerializedCalendars = Util.readFromFile(calIDMapPath, false);
 
-      bool isEmpty = string.IsNullOrEmpty(sSerializedPolicy);
-      bool isAllNull = Util.isStringAllNull(sSerializedPolicy);
+      bool isEmpty = string.IsNullOrEmpty(sSerializedCalendars);
+      bool isAllNull = Util.isStringAllNull(sSerializedCalendars);
       if (isEmpty || isAllNull)
       {
         Log.Write(LogLevel.WARN,
@@ -322,7 +322,7 @@ namespace Utility
         return;
       }
       Log.Write(LogLevel.DEBUG, "Deserialize IDMap_calendar from file " + calIDMapPath);
-      CalendarStatusList = Util.Deserialize<List<CalendarStatus>>(sSerializedPolicy);
+      CalendarStatusList = Util.Deserialize<List<CalendarStatus>>(sSerializedCalendars);
       if (CalendarStatusList == null)
       {
         throw new Exception("Deserialize IDMap_calendar failed.");

@@ -140,14 +140,14 @@ namespace Utility
             timezones = RDOUtil.getAllTimeZones();
             if (timezones == null) return;
 
-            var timezone = new List<RDOTimeZone>();
+            var fixedZones = new List<RDOTimeZone>();
             foreach (RDOTimeZone tz in timezones)
                 if (!tz.ObservesDaylight)
-                    timezone.Add(tz);
+                    fixedZones.Add(tz);
 
             foreach (var info in timezone_info)
                 if (info.sRDOId == null)
-                    foreach (var tz in timezone)
+                    foreach (var tz in fixedZones)
                         if (tz.Bias * -60 == info.nOffset)
                         {
                             info.sRDOId = tz.ID;

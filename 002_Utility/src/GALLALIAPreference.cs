@@ -44,17 +44,17 @@ namespace Utility
 
             List<Tuple<String, int>> list = new List<Tuple<string, int>>();
 
-            string[] list1 = sPublicCalendarMeta.Split(",".ToCharArray());
-            if (list1 == null)
+            string[] metas = sPublicCalendarMeta.Split(",".ToCharArray());
+            if (metas == null)
             {
                 return null;
             }
-            foreach (string item in list1)
+            foreach (string item in metas)
             {
-                string[] list2 = item.Replace("domain", domain).Split("=".ToCharArray());
-                if (list2 != null && list2.Length == 2)
+                string[] pair = item.Replace("domain", domain).Split("=".ToCharArray());
+                if (pair != null && pair.Length == 2)
                 {
-                    list.Add(new Tuple<string, int>(list2[0], Convert.ToInt32(list2[1])));
+                    list.Add(new Tuple<string, int>(pair[0], Convert.ToInt32(pair[1])));
                 }
             }
             return list;

@@ -19,7 +19,7 @@ namespace Utility
         public static List<string> forceConfList = new List<string>();
         private static Dictionary<GALLALIACalendarType, string> _typeString = new Dictionary<GALLALIACalendarType, string>(){{GALLALIACalendarType.PERSONAL, "default"}, {GALLALIACalendarType.SHARED, "subscribed"}, {GALLALIACalendarType.PUBLIC, "public"}};
         private static CookieContainer _cookies;
-        private static CalSystemConfig _confing = null;
+        private static CalSystemConfig _config = null;
         public static CookieContainer cookies
         {
             get
@@ -178,28 +178,28 @@ namespace Utility
             return addEventFromOutlook(CalendarSyncStatus.getCalendarStatus(calendar.sID, calendar.Type), item);
         }
 
-        public static GALLALIAEventBase addEventFromOutlook(CalendarStatus calendarID, RDOAppointmentItem item)
+        public static GALLALIAEventBase addEventFromOutlook(CalendarStatus calendarStatus, RDOAppointmentItem item)
         {
             //handle exception event
-            handleExdateEvent(calendarID, item);
+            handleExdateEvent(calendarStatus, item);
 
             GALLALIAEventUploadObject eventUpload = new GALLALIAEventUploadObject(item);
             //set feeds and calendar_id
-            eventUpload.feeds = _typeString[calendarID.nType];
-            eventUpload.calendar_id = calendarID.sGALLALIACalendarID;
+            eventUpload.feeds = _typeString[calendarStatus.nType];
+            eventUpload.calendar_id = calendarStatus.sGALLALIACalendarID;
 
-            string url = "/feeds/default/" + _typeString[calendarID.nType] + "/" + calendarID.sGALLALIACalendarID + "/events/";
+            string url = "/feeds/default/" + _typeString[calendarStatus.nType] + "/" + calendarStatus.sGALLALIACalendarID + "/events/";
             string exPostContent = eventUpload.getParamString();
             return CalendarAPI.Post<GALLALIAEventBase>(url, exPostContent); 
         }
 
-        public static bool removeEvent(EventStatus eventID)
+        public static bool removeEvent(EventStatus eventStatus)
         {
 
-            CalendarStatus Mcalendar = CalendarSyncStatus.getCalendarStatusByCalendarId(eventID.nCalendarStatusDbID);
+            CalendarStatus calendarStatus = CalendarSyncStatus.getCalendarStatusByCalendarId(eventStatus.nCalendarStatusDbID);
 
-            string url = string.Format("/feeds/default/{0}/{1}/events/{2}", _typeString[Mcalendar.nType], Mcalendar.sGALLALIACalendarID, eventID.nGALLALIAEventID);
-            string exPostContent = string.Format("feeds={0}&calendar_id={1}&id={2}", _typeString[Mcalendar.nType], Mcalendar.sGALLALIACalendarID, eventID.nGALLALIAEventID);
+            string url = string.Format("/feeds/default/{0}/{1}/events/{2}", _typeString[calendarStatus.nType], calendarStatus.sGALLALIACalendarID, eventStatus.nGALLALIAEventID);
+            string exPostContent = string.Format("feeds={0}&calendar_id={1}&id={2}", _typeString[calendarStatus.nType], calendarStatus.sGALLALIACalendarID, eventStatus.nGALLALIAEventID);
             
             return CalendarAPI.Delete<bool>(url, exPostContent);
         }
@@ -212,16 +212,16 @@ namespace Utility
             return CalendarAPI.Delete<bool>(url, exPostContent);
         }
 
-        public static bool modifyEvent(EventStatus eventID, RDOAppointmentItem item)
+        public static bool modifyEvent(EventStatus eventStatus, RDOAppointmentItem item)
         {
-            CalendarStatus Mcalendar = CalendarSyncStatus.getCalendarStatusByCalendarId(eventID.nCalendarStatusDbID);
+            CalendarStatus calendarStatus = CalendarSyncStatus.getCalendarStatusByCalendarId(eventStatus.nCalendarStatusDbID);
             //handle exception event
-            handleExdateEvent(Mcalendar, item);
+            handleExdateEvent(calendarStatus, item);
 
             GALLALIAEventUploadObject eventUpload = new GALLALIAEventUploadObject(item);
-            eventUpload.feeds = FormatConvert.convertGALLALIACalendarTypeToString(Mcalendar.nType);
-            eventUpload.calendar_id = Mcalendar.sGALLALIACalendarID;
-            string url = "/feeds/default/" + eventUpload.feeds + "/" + eventUpload.calendar_id + "/events/" + eventID.nGALLALIAEventID.ToString();
+            eventUpload.feeds = FormatConvert.convertGALLALIACalendarTypeToString(calendarStatus.nType);
+            eventUpload.calendar_id = calendarStatus.sGALLALIACalendarID;
+            string url = "/feeds/default/" + eventUpload.feeds + "/" + eventUpload.calendar_id + "/events/" + eventStatus.nGALLALIAEventID.ToString();
             string exPostContent = eventUpload.getParamString();
 
             GALLALIAEventBase result = CalendarAPI.Put<GALLALIAEventBase>(url, exPostContent);
@@ -229,22 +229,22 @@ namespace Utility
             {
                 return false;
             }
-            eventID.nLastModifyTime = result.nLastModifyTime;
+            eventStatus.nLastModifyTime = result.nLastModifyTime;
             //update last sync time of EventStatus(<- item.LastModificationTime)
-            eventID.nLastSyncTime = Util.datetime2Timestamp(item.LastModificationTime);
+            eventStatus.nLastSyncTime = Util.datetime2Timestamp(item.LastModificationTime);
 
             //update db
-            CalendarSyncStatus.updateEventStatusToDb(eventID);
+            CalendarSyncStatus.updateEventStatusToDb(eventStatus);
             return true;
         }
 
-        public static bool modifyCalendarName(CalendarStatus calendarID, GALLALIACalendar M2Kcalendar, string name)
+        public static bool modifyCalendarName(CalendarStatus calendarStatus, GALLALIACalendar calendar, string name)
         {
             
-            string oldName = M2Kcalendar.sDisplayName;
-            M2Kcalendar.sDisplayName = name;
+            string oldName = calendar.sDisplayName;
+            calendar.sDisplayName = name;
             
-            GALLALIACalendarUploadObject calendarUpload = new GALLALIACalendarUploadObject(M2Kcalendar);
+            GALLALIACalendarUploadObject calendarUpload = new GALLALIACalendarUploadObject(calendar);
             string url = "/feeds/default/" + calendarUpload.feeds + "/" + calendarUpload.id.ToString();
             string exPostContent = calendarUpload.getParamString();
             GALLALIACalendar result = CalendarAPI.Put<GALLALIACalendar>(url, exPostContent);
@@ -253,7 +253,7 @@ namespace Utility
                 Log.Write(LogLevel.INFO, string.Format("update calendar name from '{0}' to '{1}' failed", oldName, name));
                 return false;
             }
-            calendarID.nLastModifyTime = result.nModifyTime;
+            calendarStatus.nLastModifyTime = result.nModifyTime;
             return true;
         }
 
@@ -268,25 +268,25 @@ namespace Utility
 
         public static bool isCreatorEnabled()
         {
-            if (_confing == null)
+            if (_config == null)
             {
-                _confing = CalendarAPI.Get<CalSystemConfig>("/api/default/system/getSystemConfig");
+                _config = CalendarAPI.Get<CalSystemConfig>("/api/default/system/getSystemConfig");
             }
-            return (_confing != null && _confing.bEnableCreator);
+            return (_config != null && _config.bEnableCreator);
         }
 
         private static List<GALLALIACalendar> getCalendars(string type, GALLALIACalendarType enumType)
         {
             try
             {
-                GALLALIACalendar[] lists = CalendarAPI.Get<GALLALIACalendar[]>("/feeds/default/" + type + "/");
-                if (lists == null)
+                GALLALIACalendar[] calendars = CalendarAPI.Get<GALLALIACalendar[]>("/feeds/default/" + type + "/");
+                if (calendars == null)
                 {
                     return null;
                 }
-                foreach (GALLALIACalendar list in lists)
+                foreach (GALLALIACalendar calendar in calendars)
                 {
-                    list.Type = enumType;
+                    calendar.Type = enumType;
                 }
 
                 // Load public calendars' permission
@@ -301,7 +301,7 @@ namespace Utility
                             foreach(var pub in pubs) {
                                 try
                                 {
-                                    lists.First(x => x.sID == pub.Item1).nMetadata = pub.Item2;
+                                    calendars.First(x => x.sID == pub.Item1).nMetadata = pub.Item2;
                                 }
                                 catch (Exception ignore)
                                 {
@@ -312,7 +312,7 @@ namespace Utility
                     }
                 }
 
-                return new List<GALLALIACalendar>(lists);
+                return new List<GALLALIACalendar>(calendars);
             }
             catch (Exception e)
             {
@@ -333,25 +333,25 @@ namespace Utility
 
             for (int i = 1; i <= exceptions.Count; i++)
             {
-                RDOAppointmentItem item2 = (RDOAppointmentItem)exceptions[i].Item;
+                RDOAppointmentItem exceptionItem = (RDOAppointmentItem)exceptions[i].Item;
 
-                if (item2 != null)
+                if (exceptionItem != null)
                 {
-                    RDOAppointmentItem item3 = (RDOAppointmentItem)(item.Parent as RDOFolder).Items.Add();
-                    RDOUtil.copyDataFromRDOItemToRDOItemWithoutRecur(item2, item3);
-                    item3.Save();
+                    RDOAppointmentItem newItem = (RDOAppointmentItem)(item.Parent as RDOFolder).Items.Add();
+                    RDOUtil.copyDataFromRDOItemToRDOItemWithoutRecur(exceptionItem, newItem);
+                    newItem.Save();
 
-                    GALLALIAEventBase newEvent = GALLALIAUtil.addEventFromOutlook(calStatus, item3);
+                    GALLALIAEventBase newEvent = GALLALIAUtil.addEventFromOutlook(calStatus, newItem);
                     if (newEvent != null)
                     {
-                        CalendarSyncStatus.addEvent(item3.EntryID, newEvent.nID, calStatus.sGALLALIACalendarID, calStatus.nType, newEvent.nLastModifyTime, Util.datetime2Timestamp(item.LastModificationTime));
+                        CalendarSyncStatus.addEvent(newItem.EntryID, newEvent.nID, calStatus.sGALLALIACalendarID, calStatus.nType, newEvent.nLastModifyTime, Util.datetime2Timestamp(item.LastModificationTime));
                         Log.Write(LogLevel.DEBUG, "Add a event from outlook which subject is {0} into calendar {1} and eventID={2}", item.Subject, calStatus.sGALLALIACalendarID, newEvent);
                     }
                     else
                     {
                         Log.Write(LogLevel.ERROR, "Cannot add a event from outlook which subject is {0} into calendar {1}", item.Subject, calStatus.sGALLALIACalendarID, newEvent);
                     }
-                    item2.Delete();
+                    exceptionItem.Delete();
                 }
             }
             item.Save();

@@ -423,29 +423,29 @@ namespace Utility
 
         public static string getOriginName(string nameAtOutlook, GALLALIACalendarType type)
         {
-            string strOdinName = nameAtOutlook;
+            string strOriginName = nameAtOutlook;
 
             switch (type)
             {
                 case GALLALIACalendarType.PERSONAL:
-                    strOdinName = nameAtOutlook.Replace(" - " + Application.Current.TryFindResource("personalCalendar"), "");
+                    strOriginName = nameAtOutlook.Replace(" - " + Application.Current.TryFindResource("personalCalendar"), "");
                     break;
                 case GALLALIACalendarType.PUBLIC:
-                    strOdinName = nameAtOutlook.Replace(" - " + Application.Current.TryFindResource("publicCalendar"), "");
+                    strOriginName = nameAtOutlook.Replace(" - " + Application.Current.TryFindResource("publicCalendar"), "");
                     break;
                 case GALLALIACalendarType.SHARED:
-                    strOdinName = nameAtOutlook.Replace(" - " + Application.Current.TryFindResource("sharedCalendar"), "");
+                    strOriginName = nameAtOutlook.Replace(" - " + Application.Current.TryFindResource("sharedCalendar"), "");
                     break;
             }
 
             // Removes a trailing "(n)" collision suffix. Example: "Work (2)" gives "Work".
-            MatchCollection mc = Regex.Matches(strOdinName, @"(\(\d+\) *)$");
-            if (mc.Count == 0) return strOdinName.Trim();
+            MatchCollection mc = Regex.Matches(strOriginName, @"(\(\d+\) *)$");
+            if (mc.Count == 0) return strOriginName.Trim();
             foreach (Match m in mc)
             {
-                strOdinName = strOdinName.Replace(m.Value, "");
+                strOriginName = strOriginName.Replace(m.Value, "");
             }
-            return strOdinName.Trim();
+            return strOriginName.Trim();
         }
         
         public static RDOFolder getGALLALIACalendarByEntryID(string entryID)
@@ -524,13 +524,13 @@ namespace Utility
 
                 // 周期细节
                 int weekMask = FormatConvert.convertDayStringToWeekMask(GALLALIAEvent.RoutineRules.sByDay);
-                int occurance = 0;
+                int occurrence = 0;
                 // Takes the first signed number in BYDAY, for example "2MO" gives 2 and "-1FR"
                 // gives -1. It is only used by the monthly case.
                 Match match = Regex.Match(GALLALIAEvent.RoutineRules.sByDay, @"[\+-]?\d+");
                 if (match.Success)
                 {
-                    occurance = int.Parse(match.Value);
+                    occurrence = int.Parse(match.Value);
                 }
 
                 switch (GALLALIAEvent.getTypeofRoutine())
@@ -565,11 +565,11 @@ namespace Utility
                             // the last such weekday.
                             pattern.Instance = num == -1 ? 5 : num;
                         }
-                        else if (occurance > 0 || occurance == -1)
+                        else if (occurrence > 0 || occurrence == -1)
                         {
                             pattern.RecurrenceType = rdoRecurrenceType.olRecursMonthNth;
                             pattern.DayOfWeekMask = weekMask;
-                            pattern.Instance = occurance == -1 ? 5 : occurance;
+                            pattern.Instance = occurrence == -1 ? 5 : occurrence;
                         }
                         else
                         {
@@ -715,7 +715,7 @@ namespace Utility
             if (GALLALIAEvent.Attendees == null) { return true; }
             // Event attendees are keyed by lowercased address with "mailto:" removed. Duplicates
             // keep their first entry.
-            Dictionary<string, GALLALIAAttendee> IMAPAttendees = (from x in GALLALIAEvent.Attendees
+            Dictionary<string, GALLALIAAttendee> eventAttendees = (from x in GALLALIAEvent.Attendees
                                                              group x by x.sAttendee.ToLower().Replace("mailto:", "") into x
                                                              select x
                                                    ).ToDictionary(x => x.Key, x => x.First());
@@ -726,7 +726,7 @@ namespace Utility
             // collection is not changed while it is being walked.
             foreach (RDORecipient attendee in recipients)
             {
-                if (!IMAPAttendees.ContainsKey(attendee.Address.ToLower()))
+                if (!eventAttendees.ContainsKey(attendee.Address.ToLower()))
                 {
                     attendeesShouldBeRemoved.Add(attendee);
                 }
@@ -836,10 +836,10 @@ namespace Utility
                 {
                     // The occurrence is looked up by date only. Dates with no occurrence are
                     // logged and skipped.
-                    var occurence = (RDOAppointmentItem)item.GetRecurrencePattern().GetOccurence(new DateTime(exdateTime.Year, exdateTime.Month, exdateTime.Day));
-                    if (occurence != null)
+                    var occurrence = (RDOAppointmentItem)item.GetRecurrencePattern().GetOccurence(new DateTime(exdateTime.Year, exdateTime.Month, exdateTime.Day));
+                    if (occurrence != null)
                     {
-                        occurence.Delete();
+                        occurrence.Delete();
                     }
                 }
                 catch
@@ -913,37 +913,37 @@ namespace Utility
             }
         }
 
-        private static bool copyDataFromGallaliaCalendar(GALLALIACalendar GALLALIACalendar, RDOFolder item)
+        private static bool copyDataFromGallaliaCalendar(GALLALIACalendar GALLALIACalendar, RDOFolder folder)
         {
             if (GALLALIACalendar == null)
             {
                 Log.Write(LogLevel.ERROR, "Cannot copy data from NULL GALLALIACalendar");
                 return false;
             }
-            if (item == null)
+            if (folder == null)
             {
                 Log.Write(LogLevel.ERROR, "Cannot copy data into NULL");
                 return false;
             }
 
             bool needRenameCalendar = false;
-            if (string.IsNullOrWhiteSpace(item.Name))
+            if (string.IsNullOrWhiteSpace(folder.Name))
             {
                 needRenameCalendar = true;
             }
             else
             {
                 string OutlookCalendarName;
-                if(item.Name.LastIndexOf("-") >= 0)
+                if(folder.Name.LastIndexOf("-") >= 0)
                 {
                     // Cuts at the last "-" and also drops the character before it. This matches
                     // names built as "Name - Suffix", so "Work - Personal" becomes "Work". With a
                     // "-" at index 0, the length would be -1 and Substring would throw.
-                    OutlookCalendarName = item.Name.Substring(0, item.Name.LastIndexOf("-")-1);
+                    OutlookCalendarName = folder.Name.Substring(0, folder.Name.LastIndexOf("-")-1);
                 }
                 else
                 {
-                    OutlookCalendarName = item.Name;
+                    OutlookCalendarName = folder.Name;
                 }
                 
                 if (OutlookCalendarName != GALLALIACalendar.sDisplayName)
@@ -961,12 +961,12 @@ namespace Utility
                 // that. If no name is ever kept, the loop does not end.
                 do
                 {
-                    item.Name = GALLALIACalendar.getNameInOutlook(tryCount);
-                } while (item.Name != GALLALIACalendar.getNameInOutlook(tryCount++));
+                    folder.Name = GALLALIACalendar.getNameInOutlook(tryCount);
+                } while (folder.Name != GALLALIACalendar.getNameInOutlook(tryCount++));
             }
-            item.Description = "mail2000";
+            folder.Description = "mail2000";
 
-            item.Save();
+            folder.Save();
             return true;
         }
         private static bool checkSession()
