@@ -531,8 +531,8 @@ namespace QuaroNix
                 return false;
             }
 
-            EntryStatus entry_ret = adb.entryList.Find(x => x.gallalia.id == entry.gallalia.id);
-            if (entry_ret == null)
+            EntryStatus existing = adb.entryList.Find(x => x.gallalia.id == entry.gallalia.id);
+            if (existing == null)
             {
                 adb.entryList.Add(entry);
 
@@ -542,7 +542,7 @@ namespace QuaroNix
             {
                 // The existing instance is updated in place, so callers already holding it see the
                 // new values.
-                entry_ret.copy(entry);
+                existing.copy(entry);
 
                 updateEntryToDb(adbId, entry);
             }

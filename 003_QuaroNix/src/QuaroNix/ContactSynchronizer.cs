@@ -187,13 +187,13 @@ namespace QuaroNix
         public void syncAddressBook(string adbId, bool twoWay)
         {
             List<RDOEntry> changedRdoEntries = new List<RDOEntry>();
-            List<RDOEntry> modofiedM2ks = new List<RDOEntry>();
+            List<RDOEntry> modifyGallaliaEntries = new List<RDOEntry>();
             List<RDOEntry> moveGallaliaEntries = new List<RDOEntry>();
-            List<EntryStatus> deleteMStatus = new List<EntryStatus>();
+            List<EntryStatus> deleteGallaliaStatus = new List<EntryStatus>();
             List<GALLALIAAddressBookEntry> changedGallaliaEntries = new List<GALLALIAAddressBookEntry>();
-            List<GALLALIAAddressBookEntry> modofiedRdos = new List<GALLALIAAddressBookEntry>();
+            List<GALLALIAAddressBookEntry> modifyRdoEntries = new List<GALLALIAAddressBookEntry>();
             List<GALLALIAAddressBookEntry> moveRdoEntries = new List<GALLALIAAddressBookEntry>();
-            List<EntryStatus> deleteRStatus = new List<EntryStatus>();
+            List<EntryStatus> deleteRdoStatus = new List<EntryStatus>();
             List<EntryStatus> deleteAllStatus = new List<EntryStatus>();
             List<RDOEntry> addressBooks = new List<RDOEntry>();
 
@@ -202,8 +202,8 @@ namespace QuaroNix
             // local ids must be unique or ToDictionary throws.
             Dictionary<string, GALLALIAAddressBookEntry> gallaliaIdEntries = gallaliaAllEntries.ToLookup(x => x.statusId)
                 .ToDictionary(x => x.Key, x => x.First());
-            List<RDOEntry> rdoRoots = RDOEntryHendler.getEntryList(syncStatus.getAddressBook(adbId).root.rdo.id);
-            Dictionary<string, RDOEntry> rdoIdEntries = rdoRoots.ToDictionary(x => x.id);
+            List<RDOEntry> rdoAllEntries = RDOEntryHendler.getEntryList(syncStatus.getAddressBook(adbId).root.rdo.id);
+            Dictionary<string, RDOEntry> rdoIdEntries = rdoAllEntries.ToDictionary(x => x.id);
             List<EntryStatus> allEntries = syncStatus.getEntryList(adbId);
             Dictionary<string, EntryStatus> gallaliaIdStatus = allEntries.ToDictionary(x => x.gallalia.id);
             Dictionary<string, EntryStatus> rdoIdStatus = allEntries.ToDictionary(x => x.rdo.id);
@@ -215,7 +215,7 @@ namespace QuaroNix
                     changedGallaliaEntries.Add(gallaliaEntry);
                 }
             }
-            foreach (RDOEntry rdoEntry in rdoRoots)
+            foreach (RDOEntry rdoEntry in rdoAllEntries)
             {
                 if (!rdoIdStatus.ContainsKey(rdoEntry.id))
                 {
@@ -228,7 +228,7 @@ namespace QuaroNix
                     }
                     else
                     {
-                        deleteRStatus.Add(new EntryStatus { 
+                        deleteRdoStatus.Add(new EntryStatus { 
                             rdo = ContactConverter.genStatus(rdoEntry), gallalia = new StatusData(), type = rdoEntry.type });
                     }
                 }
@@ -246,7 +246,7 @@ namespace QuaroNix
                 {
                     if (twoWay)
                     {
-                        deleteMStatus.Add(status);
+                        deleteGallaliaStatus.Add(status);
                     }
                     else
                     {
@@ -255,7 +255,7 @@ namespace QuaroNix
                 }
                 else if (!inGallalia && inRdo)
                 {
-                    deleteRStatus.Add(status);
+                    deleteRdoStatus.Add(status);
                 }
                 else if (!inGallalia && !inRdo)
                 {
@@ -271,11 +271,11 @@ namespace QuaroNix
                     {
                         if (isGallaliaModified && !isRdoModified)
                         {
-                            modofiedRdos.Add(gallaliaIdEntries[status.gallalia.id]);
+                            modifyRdoEntries.Add(gallaliaIdEntries[status.gallalia.id]);
                         }
                         else if (!isGallaliaModified && isRdoModified)
                         {
-                            modofiedM2ks.Add(rdoIdEntries[status.rdo.id]);
+                            modifyGallaliaEntries.Add(rdoIdEntries[status.rdo.id]);
                         }
                         else if (isGallaliaModified && isRdoModified)
                         {
@@ -284,17 +284,17 @@ namespace QuaroNix
                             // copy.
                             if (gallaliaIdEntries[status.gallalia.id].type == "contact" && gallaliaIdEntries[status.gallalia.id].mtime > rdoIdEntries[status.rdo.id].mtime)
                             {
-                                modofiedRdos.Add(gallaliaIdEntries[status.gallalia.id]);
+                                modifyRdoEntries.Add(gallaliaIdEntries[status.gallalia.id]);
                             }
                             else
                             {
-                                modofiedM2ks.Add(rdoIdEntries[status.rdo.id]);
+                                modifyGallaliaEntries.Add(rdoIdEntries[status.rdo.id]);
                             }
                         }
                     }
                     else if (isGallaliaModified || isRdoModified)
                     {
-                        modofiedRdos.Add(gallaliaIdEntries[status.gallalia.id]);
+                        modifyRdoEntries.Add(gallaliaIdEntries[status.gallalia.id]);
                     }
 
                     // Moves are detected the same way, by comparing the current parent with the
@@ -325,34 +325,34 @@ namespace QuaroNix
             }
             // Server contacts that will be fetched are listed so they can be fetched in batches
             // ahead of the per-entry work.
-            List<string> rdoId = new List<string>();
-            rdoId.AddRange(changedGallaliaEntries.FindAll(x => x.etype == EntryType.contact).Select(x => x.id));
-            rdoId.AddRange(modofiedRdos.FindAll(x => x.etype == EntryType.contact).Select(x => x.id));
-            if (rdoId.Count > M2KAPI.batchCount)
+            List<string> gallaliaContactIds = new List<string>();
+            gallaliaContactIds.AddRange(changedGallaliaEntries.FindAll(x => x.etype == EntryType.contact).Select(x => x.id));
+            gallaliaContactIds.AddRange(modifyRdoEntries.FindAll(x => x.etype == EntryType.contact).Select(x => x.id));
+            if (gallaliaContactIds.Count > M2KAPI.batchCount)
             {
                 M2KAPI.loadCache(adbId);
             }
             // Ceiling division: 250 ids with a batch size of 100 gives 3 batches.
-            int batchCount = rdoId.Count / M2KAPI.batchCount;
-            batchCount += ((rdoId.Count % M2KAPI.batchCount) > 0) ? 1 : 0;
+            int batchCount = gallaliaContactIds.Count / M2KAPI.batchCount;
+            batchCount += ((gallaliaContactIds.Count % M2KAPI.batchCount) > 0) ? 1 : 0;
             // One step per entry in every list, one per batch, plus one final step, so the last
             // report reaches 100; addressBooks holds both new and paired local entries.
-            totalChange = 1 + batchCount + deleteMStatus.Count + modofiedM2ks.Count + moveGallaliaEntries.Count +
-                deleteRStatus.Count + changedRdoEntries.Count + modofiedRdos.Count + moveRdoEntries.Count +
+            totalChange = 1 + batchCount + deleteGallaliaStatus.Count + modifyGallaliaEntries.Count + moveGallaliaEntries.Count +
+                deleteRdoStatus.Count + changedRdoEntries.Count + modifyRdoEntries.Count + moveRdoEntries.Count +
                 deleteAllStatus.Count + addressBooks.Count + changedGallaliaEntries.Count;
             doneCount = 0;
 
             M2KAPI.CallBack callback = new M2KAPI.CallBack(updateProgress);
             // The cache reports each loaded batch through updateProgress, which is what the batch
             // count in the total pays for.
-            M2KAPI.setCache(adbId, rdoId, batchCount, callback);
+            M2KAPI.setCache(adbId, gallaliaContactIds, batchCount, callback);
 
             changedGallaliaEntries.ForEach(delegate (GALLALIAAddressBookEntry gallaliaEntry)
             {
                 addRdoEntry(adbId, gallaliaEntry);
                 updateProgress(adbId);
             });
-            modofiedRdos.ForEach(delegate (GALLALIAAddressBookEntry gallaliaEntry)
+            modifyRdoEntries.ForEach(delegate (GALLALIAAddressBookEntry gallaliaEntry)
             {
                 modRdoEntry(adbId, gallaliaEntry);
                 updateProgress(adbId);
@@ -362,7 +362,7 @@ namespace QuaroNix
                 moveRdoEntry(adbId, gallaliaEntry);
                 updateProgress(adbId);
             });
-            deleteRStatus.ForEach(delegate (EntryStatus status)
+            deleteRdoStatus.ForEach(delegate (EntryStatus status)
             {
                 delRdoEntry(adbId, status);
                 updateProgress(adbId);
@@ -378,7 +378,7 @@ namespace QuaroNix
                 addGallaliaEntry(adbId, rdoEntry);
                 updateProgress(adbId);
             });
-            modofiedM2ks.ForEach(delegate (RDOEntry rdoEntry)
+            modifyGallaliaEntries.ForEach(delegate (RDOEntry rdoEntry)
             {
                 modGallaliaEntry(adbId, rdoEntry);
                 updateProgress(adbId);
@@ -388,7 +388,7 @@ namespace QuaroNix
                 moveGallaliaEntry(adbId, rdoEntry);
                 updateProgress(adbId);
             });
-            deleteMStatus.ForEach(delegate (EntryStatus status)
+            deleteGallaliaStatus.ForEach(delegate (EntryStatus status)
             {
                 delGallaliaEntry(adbId, status);
                 updateProgress(adbId);

@@ -30,14 +30,14 @@ namespace QuaroNix
 
 		public bool load()
 		{
-			bool flag = true;
+			bool result = true;
 
 			// Reset before reading so a reload never keeps books that left the index.
 			adbList = new List<AddressBookStatus>();
 
-			String str = Util.readFromFile(file, false);
+			String json = Util.readFromFile(file, false);
 
-			try { idList = Util.Deserialize<List<String>>(str); }
+			try { idList = Util.Deserialize<List<String>>(json); }
 			catch (Exception e)
 			{
 				Log.Write(LogLevel.ERROR, "Load sync status list failed: {0}", e.ToString());
@@ -56,22 +56,22 @@ namespace QuaroNix
 				// Guards against duplicate ids in the index adding the same book twice.
 				adbList.RemoveAll(x => x.adbId == adbId);
 
-				String s = Util.readFromFile(getPath(adbId), false);
+				String adbStatus = Util.readFromFile(getPath(adbId), false);
 
 				// A listed book whose file is missing is skipped without failing the load.
-				if (s != null)
+				if (adbStatus != null)
 				{
-					try { adbList.Add(Util.Deserialize<AddressBookStatus>(s)); }
+					try { adbList.Add(Util.Deserialize<AddressBookStatus>(adbStatus)); }
 					catch (Exception e)
 					{
 						Log.Write(LogLevel.ERROR, "Load sync status failed: {0}", e.ToString());
 						// One bad book file fails the result but the rest still load.
-						flag = false;
+						result = false;
 					}
 				}
 			}
 
-			return flag;
+			return result;
 		}
 
 		public void setAddressBook(string adbId, string gallaliaId, string rdoId)
