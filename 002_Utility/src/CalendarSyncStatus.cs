@@ -161,7 +161,6 @@ namespace Utility
       eventstatus.nCalendarStatusDbID = calendar.nCalendarStatusDbID;
       eventstatus.nLastModifyTime = last_modify_time;
       eventstatus.nLastSyncTime = last_sync_time;
-      eventstatus.ExDates = ex_dates != null? ex_dates : new List<int>();
 
       // A null ex_dates list becomes an empty list, so ExDates is never null on a new event.
       if (ex_dates == null)
